@@ -2,6 +2,7 @@
  * Every 600 ticks, walks the corpses on every map and calls HealCorpseAndResurrect for each corpse
  * whose inner pawn has qi-blood.
  */
+using System.Linq;
 using Verse;
 
 namespace Wudao
@@ -31,7 +32,8 @@ namespace Wudao
                 var corpses = map.listerThings?.ThingsInGroup(ThingRequestGroup.Corpse);
                 if (corpses == null) continue;
 
-                foreach (var thing in corpses)
+                // A copy is walked: a resurrection takes its corpse off the live list.
+                foreach (var thing in corpses.ToList())
                 {
                     // Destroyed corpses and corpses without an inner pawn are skipped.
                     if (!(thing is Corpse c) || c.Destroyed || c.InnerPawn == null)

@@ -1,9 +1,9 @@
 /*
- * Three Harmony postfixes on pawn damage and death feed the cultivation state kept by
- * QiBloodSystem. Damage dealt by a pawn with qi blood adds combat exp. A kill made by such a pawn
- * while badly wounded may advance its realm, reset its progress, grant techniques and heal its
- * injuries. Every death is also passed to the apprenticeship logic, and the two Kill postfixes run
- * independently of each other.
+ * Two Harmony postfixes on pawn death feed the cultivation state kept by QiBloodSystem. Combat exp
+ * for damage dealt comes from the Thing.TakeDamage postfix in Harmony_DamageModifier. A kill made by
+ * a pawn with qi blood while badly wounded may advance its realm, reset its progress, grant
+ * techniques and heal its injuries. Every death is also passed to the apprenticeship logic, and the
+ * two Kill postfixes run independently of each other.
  */
 using HarmonyLib;
 using RimWorld;
@@ -11,30 +11,6 @@ using Verse;
 
 namespace Wudao
 {
-    // Patch: Damage dealt by qi-infused pawns triggers combat exp gain.
-    // Patches Pawn.TakeDamage and checks DamageInfo.Instigator.
-    [HarmonyPatch(typeof(Pawn), "TakeDamage")]
-    static class Harmony_CombatTraining
-    {
-        static void Postfix(Pawn __instance, DamageInfo dinfo)
-        {
-            var instigator = dinfo.Instigator as Pawn;
-            if (instigator == null || instigator == __instance) return;
-            if (instigator.Dead || __instance.Dead) return;
-
-            var qb = QiBloodSystem.GetQiBlood(instigator);
-            if (qb == null) return;
-
-            // Exp is a tenth of the damage amount, so a 30-point hit gives 3 exp, or 6 against a
-            // mechanoid.
-            float expGain = dinfo.Amount * 0.1f;
-            if (__instance.RaceProps?.IsMechanoid ?? false)
-                expGain *= 2f; // Bonus combat exp for damaging mechanoids
-
-            QiBloodSystem.ApplyCombatExp(instigator, expGain);
-        }
-    }
-
     // Patch: Killing enemies grants combat exp and potential breakthrough.
     // Patches Pawn.Kill with optional DamageInfo parameter.
     [HarmonyPatch(typeof(Pawn), "Kill")]

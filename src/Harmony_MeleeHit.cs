@@ -235,7 +235,7 @@ namespace Wudao
 
     // ====== 被神经控制者死亡/倒地不产生心情 ======
     [HarmonyPatch(typeof(PawnDiedOrDownedThoughtsUtility), "TryGiveThoughts",
-        new System.Type[] { typeof(Pawn), typeof(DamageInfo), typeof(PawnDiedOrDownedThoughtsKind) })]
+        new System.Type[] { typeof(Pawn), typeof(DamageInfo?), typeof(PawnDiedOrDownedThoughtsKind) })]
     internal static class Harmony_NeuralControlDeathThoughts
     {
         private static HediffDef _neuralControlDef;

@@ -29,7 +29,7 @@ namespace Wudao
 
         public override bool CanExecute()
         {
-            return !qiBlood.IsOnCooldown && !pawn.Dead && !pawn.Downed
+            return !IsOnCooldown && !pawn.Dead && !pawn.Downed
                 && !IsBusy() && pawn.Drafted;
         }
 
@@ -67,7 +67,7 @@ namespace Wudao
                     pawn.Position.DistanceTo(t.Thing.Position) <= GetRange()
             };
 
-            Find.Targeter.BeginTargeting(targetParams, OnTargetSelected, null, null, null, true);
+            Find.Targeter.BeginTargeting(targetParams, OnTargetSelected, null, null, pawn);
         }
 
         private void OnTargetSelected(LocalTargetInfo t)
@@ -107,7 +107,7 @@ namespace Wudao
 
             // The cooldown starts only after a hit, so a cancelled or rejected selection costs
             // nothing.
-            qiBlood.cooldownTicks = GetCooldownTicks();
+            SetCooldown(GetCooldownTicks());
         }
     }
 }
