@@ -38,10 +38,7 @@ namespace Verse
         private ModSettings modSettings;
         public ModContentPack Content { get; }
 
-        public Mod(ModContentPack content)
-        {
-            Content = content;
-        }
+        public Mod(ModContentPack content) => Content = content;
 
         public T GetSettings<T>() where T : ModSettings, new()
         {
@@ -93,14 +90,8 @@ namespace Verse
         {
             var self = this;
             Scribe.saver.InitSaving(Mod.SettingsFilePath(GetType()), "SettingsBlock");
-            try
-            {
-                Scribe_Deep.Look(ref self, "ModSettings");
-            }
-            finally
-            {
-                Scribe.saver.FinalizeSaving();
-            }
+            try { Scribe_Deep.Look(ref self, "ModSettings"); }
+            finally { Scribe.saver.FinalizeSaving(); }
         }
     }
 
@@ -159,23 +150,10 @@ namespace Verse
             var pack = new ModContentPack { RootDir = root, FolderName = Path.GetFileName(root) };
             if (assembly != null) pack.assemblies.Add(assembly);
             string about = Path.Combine(root, "About", "About.xml");
-            if (File.Exists(about))
-            {
-                try
-                {
-                    var doc = new XmlDocument();
-                    doc.Load(about);
-                    pack.Name = doc.SelectSingleNode("ModMetaData/name")?.InnerText;
-                    pack.PackageId = doc.SelectSingleNode("ModMetaData/packageId")?.InnerText;
-                }
-                catch (Exception e)
-                {
-                    Log.Error("Could not read " + about + ": " + e.Message);
-                }
-            }
-            else Log.Warning("Mod folder " + root + " has no About/About.xml");
-            pack.Name = pack.Name ?? pack.FolderName;
-            pack.PackageId = pack.PackageId ?? pack.FolderName;
+            if (!File.Exists(about)) Log.Warning("Mod folder " + root + " has no About/About.xml");
+            var doc = File.Exists(about) ? DirectXmlLoader.LoadXml(about) : null;
+            pack.Name = doc?.SelectSingleNode("ModMetaData/name")?.InnerText ?? pack.FolderName;
+            pack.PackageId = doc?.SelectSingleNode("ModMetaData/packageId")?.InnerText ?? pack.FolderName;
             return pack;
         }
 
@@ -322,37 +300,21 @@ namespace Verse
             var doc = new XmlDocument();
             var root = doc.AppendChild(doc.CreateElement("Defs"));
             foreach (var file in packs.SelectMany(p => XmlFiles(p.RootDir, "Defs")))
-            {
-                var fileDoc = LoadXml(file);
-                if (fileDoc?.DocumentElement == null) continue;
-                foreach (var el in fileDoc.DocumentElement.ChildNodes.OfType<XmlElement>()) root.AppendChild(doc.ImportNode(el, true));
-            }
+                foreach (var el in Elements(LoadXml(file)?.DocumentElement)) root.AppendChild(doc.ImportNode(el, true));
             foreach (var file in packs.SelectMany(p => XmlFiles(p.RootDir, "Patches")))
-            {
-                var patchDoc = LoadXml(file);
-                if (patchDoc?.DocumentElement == null) continue;
-                foreach (var op in patchDoc.DocumentElement.ChildNodes.OfType<XmlElement>()) ApplyPatch(op, doc, file);
-            }
+                foreach (var op in Elements(LoadXml(file)?.DocumentElement)) ApplyPatch(op, doc, file);
 
-            var elements = root.ChildNodes.OfType<XmlElement>().ToList();
+            var elements = Elements(root).ToList();
             var named = new Dictionary<string, XmlElement>();
-            foreach (var el in elements.Where(e => e.HasAttribute("Name")))
-            {
-                if (named.ContainsKey(el.GetAttribute("Name"))) Log.Error("Two XML nodes have the Name \"" + el.GetAttribute("Name") + "\"");
-                named[el.GetAttribute("Name")] = el;
-            }
+            foreach (var el in elements.Where(e => e.HasAttribute("Name"))) named[el.GetAttribute("Name")] = el;
             var resolved = new Dictionary<XmlElement, XmlElement>();
             var defs = new List<Def>();
             foreach (var el in elements.Where(e => e.GetAttribute("Abstract") != "True"))
             {
                 curDef = el.Name + " " + el["defName"]?.InnerText;
                 var type = GenTypes.GetTypeInAnyAssembly(el.Name);
-                if (type == null || !typeof(Def).IsAssignableFrom(type))
-                {
-                    Log.Error("Unknown def type element <" + el.Name + "> (" + curDef + ")");
-                    continue;
-                }
-                if (ObjectFromXml(Inherit(el, named, resolved, new HashSet<XmlElement>()), type) is Def def)
+                if (type == null || !typeof(Def).IsAssignableFrom(type)) Log.Error("Unknown def type element <" + el.Name + "> (" + curDef + ")");
+                else if (ObjectFromXml(Inherit(el, named, resolved, new HashSet<XmlElement>()), type) is Def def)
                 {
                     if (string.IsNullOrEmpty(def.defName)) Log.Error("Def of type " + type.Name + " has no defName");
                     else defs.Add(def);
@@ -367,6 +329,9 @@ namespace Verse
                 catch (Exception e) { Log.Error("Error in ResolveReferences of " + def.defName + ": " + e); }
             }
         }
+
+        internal static IEnumerable<XmlElement> Elements(XmlNode node) =>
+            node?.ChildNodes.OfType<XmlElement>() ?? Enumerable.Empty<XmlElement>();
 
         private static IEnumerable<string> XmlFiles(string root, string sub)
         {
@@ -394,19 +359,11 @@ namespace Verse
             string cls = op.GetAttribute("Class");
             if (cls.StartsWith("Verse.")) cls = cls.Substring("Verse.".Length);
             string xpath = op["xpath"]?.InnerText;
-            List<XmlNode> targets;
+            var targets = new List<XmlNode>();
             try { targets = doc.SelectNodes(xpath ?? "").Cast<XmlNode>().ToList(); }
-            catch (Exception e)
-            {
-                Log.Error("Bad xpath '" + xpath + "' in patch " + file + ": " + e.Message);
-                return;
-            }
-            if (targets.Count == 0)
-            {
-                Log.Error("Patch operation " + cls + " failed: nothing matches '" + xpath + "' (" + file + ")");
-                return;
-            }
-            var values = op["value"]?.ChildNodes.OfType<XmlElement>().ToList() ?? new List<XmlElement>();
+            catch (Exception e) { Log.Error("Bad xpath in patch " + file + ": " + e.Message); }
+            if (targets.Count == 0) Log.Error("Patch operation " + cls + " failed: nothing matches '" + xpath + "' (" + file + ")");
+            var values = Elements(op["value"]).ToList();
             foreach (var target in targets)
             {
                 switch (cls)
@@ -453,7 +410,7 @@ namespace Verse
         {
             foreach (XmlAttribute a in parent.Attributes)
                 if (a.Name != "Name" && a.Name != "ParentName" && a.Name != "Abstract" && !child.HasAttribute(a.Name)) child.SetAttribute(a.Name, a.Value);
-            foreach (var p in parent.ChildNodes.OfType<XmlElement>())
+            foreach (var p in Elements(parent))
             {
                 var c = child[p.Name];
                 if (c == null) child.AppendChild(child.OwnerDocument.ImportNode(p, true));
@@ -461,9 +418,9 @@ namespace Verse
                 else if (p["li"] != null || c["li"] != null)
                 {
                     var first = c.FirstChild;
-                    foreach (var li in p.ChildNodes.OfType<XmlElement>()) c.InsertBefore(c.OwnerDocument.ImportNode(li, true), first);
+                    foreach (var li in Elements(p)) c.InsertBefore(c.OwnerDocument.ImportNode(li, true), first);
                 }
-                else if (p.ChildNodes.OfType<XmlElement>().Any() && c.ChildNodes.OfType<XmlElement>().Any()) Merge(p, c);
+                else if (Elements(p).Any() && Elements(c).Any()) Merge(p, c);
             }
         }
 
@@ -484,16 +441,13 @@ namespace Verse
         private static object ObjectFromXml(XmlNode node, Type type)
         {
             string cls = node.Attributes?["Class"]?.Value;
-            if (cls != null)
+            var classType = cls == null ? type : GenTypes.GetTypeInAnyAssembly(cls);
+            if (classType == null || !type.IsAssignableFrom(classType))
             {
-                var classType = GenTypes.GetTypeInAnyAssembly(cls);
-                if (classType == null || !type.IsAssignableFrom(classType))
-                {
-                    Log.Error("Could not find type named " + cls + " (a " + type.Name + ") in " + curDef);
-                    return null;
-                }
-                type = classType;
+                Log.Error("Could not find type named " + cls + " (a " + type.Name + ") in " + curDef);
+                return null;
             }
+            type = classType;
             if (node.Attributes?["IsNull"]?.Value == "True") return null;
             try
             {
@@ -510,7 +464,7 @@ namespace Verse
                 {
                     var list = (IList)Activator.CreateInstance(type);
                     var itemType = type.GetGenericArguments()[0];
-                    foreach (var li in node.ChildNodes.OfType<XmlElement>())
+                    foreach (var li in Elements(node))
                     {
                         if (li.Name != "li" && CustomLoader(itemType) == null) Log.Error("List " + node.Name + " has <" + li.Name + "> where <li> is expected in " + curDef);
                         else if (typeof(Def).IsAssignableFrom(itemType)) DirectXmlCrossRefLoader.RegisterListWantsCrossRef(list, itemType, li.InnerText);
@@ -519,7 +473,7 @@ namespace Verse
                     return list;
                 }
                 var result = Activator.CreateInstance(type, true);
-                foreach (var child in node.ChildNodes.OfType<XmlElement>())
+                foreach (var child in Elements(node))
                 {
                     var field = FindField(type, child.Name);
                     if (field == null) Log.Error("XML error: <" + child.Name + "> doesn't correspond to any field in type " + type.Name + " (" + curDef + ")");
@@ -556,11 +510,7 @@ namespace Verse
             var languages = Directory.GetDirectories(dir).OrderBy(d => Path.GetFileName(d) == "English" ? 0 : 1).ThenBy(d => d, StringComparer.Ordinal);
             foreach (var lang in languages.Select(l => Path.Combine(l, "Keyed")).Where(Directory.Exists))
                 foreach (var file in Directory.GetFiles(lang, "*.xml", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
-                {
-                    var doc = DirectXmlLoader.LoadXml(file);
-                    if (doc?.DocumentElement == null) continue;
-                    foreach (var el in doc.DocumentElement.ChildNodes.OfType<XmlElement>()) keyed[el.Name] = el.InnerText.Replace("\\n", "\n");
-                }
+                    foreach (var el in DirectXmlLoader.Elements(DirectXmlLoader.LoadXml(file)?.DocumentElement)) keyed[el.Name] = el.InnerText.Replace("\\n", "\n");
         }
 
         public static bool CanTranslate(this string key) => key != null && keyed.ContainsKey(key);

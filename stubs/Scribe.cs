@@ -54,8 +54,7 @@ namespace Verse
 
         internal static void WriteDeep(string label, object item)
         {
-            if (item == null)
-            { WriteNull(label); return; }
+            if (item == null) { WriteNull(label); return; }
             if (!(item is IExposable exposable))
             {
                 Log.Error("Cannot save " + item.GetType() + " deep as " + label + ": it is not IExposable");
@@ -73,13 +72,10 @@ namespace Verse
 
         internal static object ReadItem(XmlNode node, Type type, LookMode lookMode, object[] ctorArgs)
         {
-            switch (lookMode)
-            {
-                case LookMode.Deep: return ReadDeep(node, type, ctorArgs);
-                case LookMode.Def: return ReadDef(node, type);
-                case LookMode.Reference: return ReadReference(node, type);
-                default: return ReadValue(node, type);
-            }
+            return lookMode == LookMode.Deep ? ReadDeep(node, type, ctorArgs)
+                : lookMode == LookMode.Def ? ReadDef(node, type)
+                : lookMode == LookMode.Reference ? ReadReference(node, type)
+                : ReadValue(node, type);
         }
 
         internal static object ReadValue(XmlNode node, Type type)
@@ -116,22 +112,14 @@ namespace Verse
             if (IsNullNode(node)) return null;
             string cls = node.Attributes?["Class"]?.Value;
             if (cls != null) type = GenTypes.GetTypeInAnyAssembly(cls);
-            if (type == null)
-            {
-                Log.Error("Could not find class " + cls + " to load " + node.Name);
-                return null;
-            }
-            IExposable obj;
+            IExposable obj = null;
             try
             {
                 obj = (IExposable)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
                     ctorArgs != null && ctorArgs.Length > 0 ? ctorArgs : null, null);
             }
-            catch (Exception e)
-            {
-                Log.Error("Could not create " + type + " to load " + node.Name + ": " + (e.InnerException ?? e).Message);
-                return null;
-            }
+            catch (Exception e) { Log.Error("Could not create " + (type?.ToString() ?? cls) + " to load " + node.Name + ": " + (e.InnerException ?? e).Message); }
+            if (obj == null) return null;
             loader.created.Add((obj, node));
             var parent = curNode;
             curNode = node;
@@ -155,8 +143,7 @@ namespace Verse
             return LookMode.Value;
         }
 
-        internal static IEnumerable<XmlElement> Items(XmlNode node) =>
-            node == null ? Enumerable.Empty<XmlElement>() : node.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "li");
+        internal static IEnumerable<XmlElement> Items(XmlNode node) => DirectXmlLoader.Elements(node).Where(e => e.Name == "li");
     }
 
     public class ScribeSaver
@@ -228,10 +215,7 @@ namespace Verse
                     }
                 }
             }
-            finally
-            {
-                Scribe.Reset();
-            }
+            finally { Scribe.Reset(); }
         }
     }
 
@@ -301,21 +285,16 @@ namespace Verse
             if (lookMode == LookMode.Undefined) lookMode = Scribe.InferLookMode(typeof(T));
             if (Scribe.mode == LoadSaveMode.Saving)
             {
-                if (list == null)
-                { Scribe.WriteNull(label); return; }
+                if (list == null) { Scribe.WriteNull(label); return; }
                 var parent = Scribe.curNode;
                 Scribe.curNode = Scribe.AddElement(label);
-                try
-                {
-                    foreach (var item in list) Scribe.WriteItem("li", item, lookMode);
-                }
+                try { foreach (var item in list) Scribe.WriteItem("li", item, lookMode); }
                 finally { Scribe.curNode = parent; }
             }
             else if (IsLoadPass(lookMode))
             {
                 var node = Scribe.curNode[label];
-                if (node == null || Scribe.IsNullNode(node))
-                { list = null; return; }
+                if (node == null || Scribe.IsNullNode(node)) { list = null; return; }
                 list = new List<T>();
                 foreach (var li in Scribe.Items(node))
                     list.Add(Scribe.ReadItem(li, typeof(T), lookMode, ctorArgs) is T item ? item : default);
@@ -328,8 +307,7 @@ namespace Verse
             if (valueLookMode == LookMode.Undefined) valueLookMode = Scribe.InferLookMode(typeof(V));
             if (Scribe.mode == LoadSaveMode.Saving)
             {
-                if (dict == null)
-                { Scribe.WriteNull(label); return; }
+                if (dict == null) { Scribe.WriteNull(label); return; }
                 var parent = Scribe.curNode;
                 Scribe.curNode = Scribe.AddElement(label);
                 try
@@ -349,8 +327,7 @@ namespace Verse
             else if (IsLoadPass(keyLookMode, valueLookMode))
             {
                 var node = Scribe.curNode[label];
-                if (node == null || Scribe.IsNullNode(node))
-                { dict = null; return; }
+                if (node == null || Scribe.IsNullNode(node)) { dict = null; return; }
                 var keys = Scribe.Items(node["keys"]).ToList();
                 var values = Scribe.Items(node["values"]).ToList();
                 if (keys.Count != values.Count) Log.Error("Dictionary " + label + " has " + keys.Count + " keys but " + values.Count + " values");
