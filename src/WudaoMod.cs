@@ -35,6 +35,8 @@ namespace Wudao
         public WudaoMod(ModContentPack content) : base(content)
         {
             Settings = GetSettings<WudaoSettings>();
+            // Settings made fresh, without a saved file, get their technique entries here too.
+            Settings.EnsureDefaults();
             // PatchAll scans the executing assembly for Harmony-annotated classes and registers
             // them under this instance id.
             var harmony = new Harmony("Wudao.Harmony");
