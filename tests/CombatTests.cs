@@ -1,0 +1,25 @@
+using RimWorld;
+using Verse;
+using Wudao;
+using Xunit;
+
+public class CombatTests
+{
+    [Fact]
+    public void FightersHitGivesCombatExpOnceAtThe600TickPass()
+    {
+        TestHost.NewGame();
+        WudaoMod.Settings.combatExpMultiplier = 2f;
+        var fighter = TestHost.Colonist("Li", 12, 5, 5);
+        var enemy = TestHost.Enemy("Bandit", 6, 5);
+        var qi = TestHost.Fighter(fighter, 1);
+        float before = qi.combatExp;
+
+        enemy.TakeDamage(new DamageInfo(DamageDefOf.Cut, 10f, instigator: fighter));
+        Assert.Equal(before, qi.combatExp);
+        TestHost.Tick(600);
+        Assert.Equal(before + 10f * 0.1f * 2f * qi.comprehension, qi.combatExp, 3);
+        TestHost.Tick(600);
+        Assert.Equal(before + 10f * 0.1f * 2f * qi.comprehension, qi.combatExp, 3);
+    }
+}
