@@ -1,5 +1,4 @@
-// J2 (mod settings window and its saved file) and J13 (saving and loading a game keeps every value the mod saves).
-using System.IO;
+// J2: the mod settings window and its saved file.
 using System.Linq;
 using RimWorld;
 using UnityEngine;
