@@ -361,14 +361,16 @@ namespace Verse
         public void HealthTick()
         {
             if (Dead) return;
-            foreach (var hediff in hediffSet.hediffs.ToList())
+            // A hediff added during this pass is judged for removal only after its own first tick.
+            var ticked = hediffSet.hediffs.ToList();
+            foreach (var hediff in ticked)
             {
                 if (!hediffSet.hediffs.Contains(hediff)) continue;
                 hediff.Tick();
                 hediff.PostTick();
                 if (Dead) return;
             }
-            foreach (var hediff in hediffSet.hediffs.Where(h => h.ShouldRemove).ToList()) RemoveHediff(hediff);
+            foreach (var hediff in ticked.Where(h => h.ShouldRemove && hediffSet.hediffs.Contains(h)).ToList()) RemoveHediff(hediff);
         }
 
         public void SetDead() => State = PawnHealthState.Dead;

@@ -1,0 +1,103 @@
+// J9: the technique gizmos of a drafted fighter, each clicked, targeted while paused and acting on the next tick.
+using System.Linq;
+using RimWorld;
+using UnityEngine;
+using Verse;
+using Wudao;
+using Xunit;
+
+public class TechniqueTests
+{
+    private static Command_Action Command(Pawn pawn, string label)
+    {
+        pawn.drafter.Drafted = true;
+        return pawn.GetGizmos().OfType<Command_Action>().Single(c => c.defaultLabel == label);
+    }
+
+    /// <summary>Clicks the command while the game is paused, answers each target request, then runs one tick.</summary>
+    private static void Use(Pawn pawn, string label, params LocalTargetInfo[] targets)
+    {
+        if (!Find.TickManager.Paused) Find.TickManager.TogglePaused();
+        var cmd = Command(pawn, label);
+        Assert.False(cmd.disabled, cmd.disabledReason);
+        cmd.ProcessInput(Event.current);
+        foreach (var t in targets) Assert.True(Find.Targeter.ClickTarget(t));
+        TestHost.Tick(1);
+    }
+
+    private static float Hurt(Pawn p) => p.health.hediffSet.hediffs.Count(h => h is Hediff_Injury || h is Hediff_MissingPart);
+
+    [Fact]
+    public void DraftedFightersGetOneCommandPerUnlockedVisibleTechnique()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        var qi = TestHost.Fighter(pawn, 1);
+        Assert.DoesNotContain(pawn.GetGizmos().OfType<Command_Action>(), c => c.defaultLabel == "暗劲寸打");
+
+        pawn.drafter.Drafted = true;
+        string[] Labels() => pawn.GetGizmos().OfType<Command_Action>().Select(c => c.defaultLabel).Where(l => l == "暗劲寸打" || l == "夺取").ToArray();
+        Assert.Equal(new[] { "暗劲寸打", "夺取" }, Labels());
+        WudaoMod.Settings.techniqueVisibility["QiSteal"] = false;
+        Assert.Equal(new[] { "暗劲寸打" }, Labels());
+        qi.techVisibilityOverrides["QiSteal"] = true;
+        Assert.Equal(new[] { "暗劲寸打", "夺取" }, Labels());
+
+        qi.SetCooldown("Technique_SplittingFist", 100);
+        Assert.Equal("冷却中...", Command(pawn, "暗劲寸打").disabledReason);
+    }
+
+    [Fact]
+    public void SplittingFistHitsOnTheNextTickAndCountsTowardItsLevel()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        var qi = TestHost.Fighter(pawn, 1);
+        var enemy = TestHost.Enemy("Foe", 6, 5);
+        Find.TickManager.TogglePaused();
+        Command(pawn, "暗劲寸打").ProcessInput(Event.current);
+        Assert.False(Find.Targeter.ClickTarget(TestHost.Enemy("Far", 15, 5)));
+        Assert.True(Find.Targeter.ClickTarget(enemy));
+        Assert.Equal(0f, Hurt(enemy));
+
+        TestHost.Tick(1);
+        Assert.True(Hurt(enemy) > 0f);
+        Assert.True(qi.IsOnCooldown("Technique_SplittingFist"));
+        Assert.Equal(1, qi.techLevels["__xp_SplittingFist"]);
+    }
+
+    [Fact]
+    public void RemoteStrikeHitsAThingOrBlastsAnEmptyCell()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        TestHost.Fighter(pawn, 4);
+        var enemy = TestHost.Enemy("Foe", 11, 5);
+        Use(pawn, "凌空外击", enemy);
+        Assert.True(Hurt(enemy) > 0f);
+
+        var other = TestHost.Colonist("Other", 10, 5, 15);
+        TestHost.Fighter(other, 4);
+        var near = TestHost.Enemy("Near", 5, 11);
+        Use(other, "凌空外击", new IntVec3(5, 0, 12));
+        Assert.True(Hurt(near) > 0f);
+    }
+
+    [Fact]
+    public void HandBladeChainsOverEnemiesWhileAuraLasts()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        TestHost.Fighter(pawn, 3);
+        Assert.Equal("尚未凝练刀罡", Command(pawn, "三阴戮妖刀").disabledReason);
+        TestHost.Tick(600);
+        var aura = (Hediff_BladeAura)pawn.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoBladeAura"));
+        Assert.Equal(10, aura.charges);
+
+        var first = TestHost.Enemy("A", 7, 5);
+        var second = TestHost.Enemy("B", 5, 8);
+        Use(pawn, "三阴戮妖刀", first);
+        Assert.True(Hurt(first) > 0f && Hurt(second) > 0f);
+        Assert.True(aura.charges < 9);
+    }
+}
