@@ -25,6 +25,7 @@ public class TechniqueTests
         TestHost.Tick(1);
     }
 
+    private static Hediff_QiBlood Qi(Pawn p) => (Hediff_QiBlood)p.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoQiBlood"));
     private static float Hurt(Pawn p) => p.health.hediffSet.hediffs.Count(h => h is Hediff_Injury || h is Hediff_MissingPart);
 
     [Fact]
@@ -99,5 +100,141 @@ public class TechniqueTests
         Use(pawn, "三阴戮妖刀", first);
         Assert.True(Hurt(first) > 0f && Hurt(second) > 0f);
         Assert.True(aura.charges < 9);
+    }
+
+    [Fact]
+    public void BuddhaThrowMovesTheGrabbedPawnToTheChosenCell()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        var qi = TestHost.Fighter(pawn, 2);
+        var enemy = TestHost.Enemy("Foe", 6, 5);
+        Use(pawn, "释迦掷象", enemy, new IntVec3(9, 0, 5));
+        Assert.Equal(new IntVec3(9, 0, 5), enemy.Position);
+        Assert.True(Hurt(enemy) > 0f);
+        Assert.True(qi.IsOnCooldown("Technique_BuddhaThrow"));
+    }
+
+    [Fact]
+    public void QiStealTakesAShareAndAFullShareEndsTheVictimsPath()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        var qi = TestHost.Fighter(pawn, 2);
+        var victim = TestHost.Colonist("Victim", 10, 6, 5);
+        var vqi = TestHost.Fighter(victim, 1);
+        vqi.boneTalent = 5f;
+        float bone = qi.boneTalent;
+        Use(pawn, "夺取", victim);
+        Assert.Equal(4.5f, vqi.boneTalent, 3);
+        Assert.Equal(bone + 0.5f, qi.boneTalent, 3);
+
+        qi.techLevels["QiSteal"] = 9;
+        Use(pawn, "夺取", victim);
+        Assert.Null(Qi(victim));
+        Assert.True(TestHost.Logged("Victim 的武道修为被 Li 彻底夺取"));
+    }
+
+    [Fact]
+    public void QiAbsorbTurnsCorpsesOnACellIntoQiBlood()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        var qi = TestHost.Fighter(pawn, 2);
+        var enemy = TestHost.Enemy("Foe", 7, 5);
+        enemy.Kill();
+        var corpse = enemy.Corpse;
+        float before = qi.qiBlood;
+        Use(pawn, "化尸汲气", new IntVec3(7, 0, 5));
+        Assert.True(corpse.Destroyed);
+        Assert.True(qi.qiBlood > before);
+    }
+
+    [Fact]
+    public void QiDrainCutsPartsIntoQiBlood()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        var qi = TestHost.Fighter(pawn, 3);
+        var enemy = TestHost.Enemy("Foe", 6, 5);
+        float before = qi.qiBlood;
+        Use(pawn, "噬身汲气", enemy);
+        Assert.Contains(enemy.health.hediffSet.hediffs, h => h is Hediff_MissingPart);
+        Assert.True(qi.qiBlood > before);
+    }
+
+    [Fact]
+    public void ChargeRunsTheLineAndHitsWhatStandsOnIt()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        TestHost.Fighter(pawn, 3);
+        var enemy = TestHost.Enemy("Foe", 5, 7);
+        Use(pawn, "冲锋", new IntVec3(5, 0, 9));
+        Assert.Equal(new IntVec3(5, 0, 9), pawn.Position);
+        Assert.True(Hurt(enemy) > 0f);
+    }
+
+    [Fact]
+    public void NeuralControlAndExplosionForceMarkTheTarget()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        TestHost.Fighter(pawn, 5);
+        var enemy = TestHost.Enemy("Foe", 8, 5);
+        Use(pawn, "精神操控", enemy);
+        Use(pawn, "爆炸劲", enemy);
+        Assert.NotNull(enemy.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoNeuralControl")));
+        Assert.NotNull(enemy.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoExplosionForce")));
+    }
+
+    [Fact]
+    public void DoomsdayWolfAndQiCloneSpendRevivalCharges()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        var qi = TestHost.Fighter(pawn, 6);
+        qi.revivalCharges = 0;
+        Assert.True(Command(pawn, "末日战狼").disabled);
+        Assert.True(Command(pawn, "气血分形").disabled);
+
+        qi.revivalCharges = 6;
+        var enemy = TestHost.Enemy("Foe", 9, 5);
+        Use(pawn, "末日战狼", enemy);
+        Assert.NotNull(enemy.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoDoomsdayWolf")));
+        int pawns = TestHost.Map.mapPawns.AllPawnsSpawned.Count;
+        Use(pawn, "气血分形");
+        Assert.Equal(0, qi.revivalCharges);
+        var clone = TestHost.Map.mapPawns.AllPawnsSpawned.Last();
+        Assert.Equal(pawns + 1, TestHost.Map.mapPawns.AllPawnsSpawned.Count);
+        Assert.Equal("PoXu", Qi(clone).realm.defName);
+    }
+
+    [Fact]
+    public void YuanShenSummonsOneDoubleUntilItsLevelAllowsMore()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        TestHost.Fighter(pawn, 4);
+        Use(pawn, "元神出窍");
+        var spirit = TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p != pawn && p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
+        Assert.Equal(Faction.OfPlayer, spirit.Faction);
+        Assert.NotNull(Qi(spirit));
+        Command(pawn, "元神出窍").ProcessInput(Event.current);
+        TestHost.Tick(1);
+        Assert.Single(TestHost.Map.mapPawns.AllPawnsSpawned, p => p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
+    }
+
+    [Fact]
+    public void SoulTransferMovesTheCultivationIntoALivingPawn()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        TestHost.Fighter(pawn, 6);
+        var host = TestHost.Colonist("Host", 5, 8, 5);
+        Use(pawn, "传功", host);
+        Assert.Equal("PoXu", Qi(host).realm.defName);
+        Assert.Null(Qi(pawn));
+        Assert.Equal("Li", host.Name.ToStringShort);
     }
 }
