@@ -1,4 +1,5 @@
 using System.Linq;
+using UnityEngine;
 using RimWorld;
 using Verse;
 using Wudao;
@@ -19,5 +20,82 @@ public class DeathRevivalTests
         TestHost.Tick(600);
         Assert.All(pawns, p => Assert.False(p.Dead));
         Assert.Empty(TestHost.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse));
+    }
+
+    [Fact]
+    public void ARevivalChargeBringsARealmSixFighterBackAfterItsWait()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("A", 12, 5, 5);
+        var qi = TestHost.Fighter(pawn, 6);
+        qi.revivalCharges = 2;
+        pawn.Kill(null);
+        TestHost.Tick(100);
+        Assert.True(pawn.Dead);
+        TestHost.Tick(200);
+        Assert.False(pawn.Dead);
+        Assert.Equal(1, ((Hediff_QiBlood)pawn.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoQiBlood"))).revivalCharges);
+    }
+
+    private static Pawn SummonSpirit(Pawn pawn)
+    {
+        TestHost.Fighter(pawn, 4);
+        pawn.drafter.Drafted = true;
+        pawn.GetGizmos().OfType<Command_Action>().Single(c => c.defaultLabel == "元神出窍").ProcessInput(Event.current);
+        TestHost.Tick(1);
+        return TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
+    }
+
+    [Fact]
+    public void SpiritDoublesAreDrawnSeeThroughCountDownAndGoBackOnRecall()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 12, 5, 5);
+        var spirit = SummonSpirit(pawn);
+        Assert.All(spirit.renderer.RenderPawnAt(spirit.DrawPos), line => Assert.Contains("(invisible)", line));
+        Assert.Contains(pawn.renderer.RenderPawnAt(pawn.DrawPos), line => line.StartsWith("Shadow"));
+
+        spirit.health.AddHediff(HediffMaker.MakeHediff(TestHost.Hediff("Anesthetic"), spirit));
+        spirit.drafter.Drafted = true;
+        string Recall() => spirit.GetGizmos().OfType<Command_Action>().Single(c => c.defaultLabel.StartsWith("元神归体")).defaultLabel;
+        string before = Recall();
+        TestHost.Tick(600);
+        Assert.NotEqual(before, Recall());
+        Assert.False(spirit.health.hediffSet.HasHediff(TestHost.Hediff("Anesthetic")));
+
+        spirit.GetGizmos().OfType<Command_Action>().Single(c => c.defaultLabel.StartsWith("元神归体")).ProcessInput(Event.current);
+        Assert.True(spirit.Destroyed);
+        Assert.Empty(TestHost.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse));
+    }
+
+    [Fact]
+    public void AKilledSpiritDoubleLeavesNoBody()
+    {
+        TestHost.NewGame();
+        var spirit = SummonSpirit(TestHost.Colonist("Li", 12, 5, 5));
+        spirit.Kill(null);
+        Assert.Empty(TestHost.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse));
+    }
+
+    [Fact]
+    public void AGravelyWoundedFighterKillingAStrongFoeMayBreakThrough()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 12, 5, 5);
+        var qi = TestHost.Fighter(pawn, 1);
+        qi.qiBlood = 1e6f;
+        qi.combatExp = 1e6f;
+        var kept = new[] { "Torso", "Neck", "Head", "Skull", "Brain", "Heart" };
+        foreach (var part in pawn.RaceProps.body.AllParts.Where(p => !kept.Contains(p.def.defName)).ToList())
+            if (!pawn.health.hediffSet.PartIsMissing(part))
+                pawn.health.AddHediff(HediffMaker.MakeHediff(TestHost.Hediff("MissingBodyPart"), pawn), part);
+        var cut = HediffMaker.MakeHediff(TestHost.Hediff("Cut"), pawn);
+        cut.Severity = pawn.RaceProps.body.corePart.def.GetMaxHealth(pawn) * 0.75f;
+        pawn.health.AddHediff(cut, pawn.RaceProps.body.corePart);
+        Assert.True(pawn.health.summaryHealth.SummaryHealthPercent <= 0.2f);
+        Rand.forcedValues.Enqueue(0f);
+        TestHost.Enemy("Foe", 6, 5).Kill(new DamageInfo(DamageDefOf.Cut, 10f, 0f, -1f, pawn));
+        Assert.Equal("AnJin", qi.realm.defName);
+        Assert.True(TestHost.Logged("Wudao.DeathBreakthrough".Translate("Li", qi.realm.label)));
     }
 }
