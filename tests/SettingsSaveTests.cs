@@ -1,4 +1,4 @@
-// J2: the mod settings window and its saved file.
+// J2: the mod settings window and its saved file; J13: a game saved and loaded.
 using System.Linq;
 using RimWorld;
 using UnityEngine;
@@ -107,5 +107,43 @@ public class SettingsSaveTests
         Assert.False(loaded.techniqueVisibility["QiSteal"]);
         Assert.True(loaded.techniqueVisibility["HandBlade"]);
         Assert.Empty(Log.Errors);
+    }
+
+    [Fact]
+    public void AGameSavedAndLoadedKeepsTheCultivationState()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 12, 5, 5);
+        var enemy = TestHost.Enemy("Foe", 8, 5);
+        var qi = TestHost.Fighter(pawn, 6);
+        TestHost.Tick(600);
+        qi.qiBlood = 123.5f; qi.combatExp = 45f; qi.boneTalent = 3.5f; qi.revivalCharges = 3;
+        qi.techLevels["Charge"] = 2;
+        qi.techVisibilityOverrides["QiSteal"] = false;
+        qi.SetCooldown("Technique_Charge", 500);
+        var control = (Hediff_NeuralControl)HediffMaker.MakeHediff(TestHost.Hediff("WudaoNeuralControl"), enemy);
+        control.controller = pawn;
+        enemy.health.AddHediff(control);
+        var force = (Hediff_ExplosionForce)HediffMaker.MakeHediff(TestHost.Hediff("WudaoExplosionForce"), enemy);
+        force.stacks = 2; force.sourcePawn = pawn;
+        enemy.health.AddHediff(force);
+
+        string State()
+        {
+            Pawn Named(string name) => TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.LabelShort == name);
+            var q = (Hediff_QiBlood)Named("Li").health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoQiBlood"));
+            var set = Named("Foe").health.hediffSet;
+            var aura = (Hediff_BladeAura)Named("Li").health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoBladeAura"));
+            var nc = (Hediff_NeuralControl)set.GetFirstHediffOfDef(TestHost.Hediff("WudaoNeuralControl"));
+            var ef = (Hediff_ExplosionForce)set.GetFirstHediffOfDef(TestHost.Hediff("WudaoExplosionForce"));
+            return string.Join("|", q.realm.defName, q.qiBlood, q.combatExp, q.boneTalent, q.revivalCharges, string.Join(",", q.techLevels),
+                string.Join(",", q.techCooldowns), string.Join(",", q.techVisibilityOverrides), string.Join(",", q.unlockedTechniques),
+                aura.charges, nc.ticksRemaining, nc.controller.LabelShort, ef.stacks, ef.sourcePawn.LabelShort);
+        }
+        string before = State();
+        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "wudao-test-save.xml");
+        Find.Game.Save(path);
+        Game.Load(path);
+        Assert.Equal(before, State());
     }
 }
