@@ -94,4 +94,34 @@ public class BreakthroughTabTests
         ClickAndRedraw(tab, "50%");
         Assert.Equal(2, qi.drainRatioIndex);
     }
+
+    [Fact]
+    public void TechniquePageUpgradesByCombatExpRefundsAndHidesPerPawn()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 12, 5, 5);
+        var qi = TestHost.Fighter(pawn, 3);
+        qi.combatExp = 1000f;
+        var tab = Open(pawn);
+        ClickAndRedraw(tab, "武  学");
+        var row = UIRecorder.Find("冲锋  Lv.");
+        Assert.Equal(1, qi.techLevels["Charge"]);
+        float x = row.rect.x - 48f, y = row.rect.y - 6f;
+        void ClickRow(float dx, float dy)
+        {
+            UIRecorder.ClickAt(new UnityEngine.Vector2(x + dx, y + dy));
+            UIRecorder.BeginFrame();
+            tab.DoTabGUI();
+        }
+
+        ClickRow(434f + 35f, 26f);
+        Assert.Equal(2, qi.techLevels["Charge"]);
+        Assert.Equal(900f, qi.combatExp, 3);
+        ClickRow(384f + 22f, 26f);
+        Assert.Equal(1, qi.techLevels["Charge"]);
+        Assert.Equal(970f, qi.combatExp, 3);
+        ClickRow(24f + 9f, 17f);
+        Assert.False(qi.techVisibilityOverrides["Charge"]);
+        Assert.False(qi.IsTechniqueVisible("Charge"));
+    }
 }
