@@ -22,4 +22,25 @@ public class CombatTests
         TestHost.Tick(600);
         Assert.Equal(before + 10f * 0.1f * 2f * qi.comprehension, qi.combatExp, 3);
     }
+
+    [Fact]
+    public void AReflectingFighterTakesLessAndSendsTheHitBackOnlyToALowerRealm()
+    {
+        TestHost.NewGame();
+        var fighter = TestHost.Colonist("Li", 12, 5, 5);
+        var qi = TestHost.Fighter(fighter, 6);
+        qi.passiveLevels["Reflect"] = 5;
+        var enemy = TestHost.Enemy("Raider", 6, 5);
+        var peer = TestHost.Colonist("Peer", 12, 5, 6);
+        TestHost.Fighter(peer, 6);
+
+        Rand.forcedValues.Enqueue(0f);
+        fighter.TakeDamage(new DamageInfo(DamageDefOf.Cut, 10f, instigator: enemy));
+        Assert.True(TestHost.Logged("[damage] Raider took 10.0 Cut from Li"));
+        Assert.True(TestHost.Logged("[damage] Li took 3.0 Cut from Raider"));
+
+        Rand.forcedValues.Enqueue(0f);
+        fighter.TakeDamage(new DamageInfo(DamageDefOf.Cut, 10f, instigator: peer));
+        Assert.False(TestHost.Logged("[damage] Peer took"));
+    }
 }
