@@ -34,14 +34,13 @@ public class DeathRevivalTests
         Assert.True(pawn.Dead);
         TestHost.Tick(200);
         Assert.False(pawn.Dead);
-        Assert.Equal(1, ((Hediff_QiBlood)pawn.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoQiBlood"))).revivalCharges);
+        Assert.Equal(1, TestHost.QiBlood(pawn).revivalCharges);
     }
 
     private static Pawn SummonSpirit(Pawn pawn)
     {
         TestHost.Fighter(pawn, 4);
-        pawn.drafter.Drafted = true;
-        pawn.GetGizmos().OfType<Command_Action>().Single(c => c.defaultLabel == "元神出窍").ProcessInput(Event.current);
+        TestHost.Command(pawn, "元神出窍").ProcessInput(Event.current);
         TestHost.Tick(1);
         return TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
     }

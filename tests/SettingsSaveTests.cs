@@ -131,7 +131,7 @@ public class SettingsSaveTests
         string State()
         {
             Pawn Named(string name) => TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.LabelShort == name);
-            var q = (Hediff_QiBlood)Named("Li").health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoQiBlood"));
+            var q = TestHost.QiBlood(Named("Li"));
             var set = Named("Foe").health.hediffSet;
             var aura = (Hediff_BladeAura)Named("Li").health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoBladeAura"));
             var nc = (Hediff_NeuralControl)set.GetFirstHediffOfDef(TestHost.Hediff("WudaoNeuralControl"));

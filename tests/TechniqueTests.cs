@@ -8,24 +8,17 @@ using Xunit;
 
 public class TechniqueTests
 {
-    private static Command_Action Command(Pawn pawn, string label)
-    {
-        pawn.drafter.Drafted = true;
-        return pawn.GetGizmos().OfType<Command_Action>().Single(c => c.defaultLabel == label);
-    }
-
     /// <summary>Clicks the command while the game is paused, answers each target request, then runs one tick.</summary>
     private static void Use(Pawn pawn, string label, params LocalTargetInfo[] targets)
     {
         if (!Find.TickManager.Paused) Find.TickManager.TogglePaused();
-        var cmd = Command(pawn, label);
+        var cmd = TestHost.Command(pawn, label);
         Assert.False(cmd.disabled, cmd.disabledReason);
         cmd.ProcessInput(Event.current);
         foreach (var t in targets) Assert.True(Find.Targeter.ClickTarget(t));
         TestHost.Tick(1);
     }
 
-    private static Hediff_QiBlood Qi(Pawn p) => (Hediff_QiBlood)p.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoQiBlood"));
     private static float Hurt(Pawn p) => p.health.hediffSet.hediffs.Count(h => h is Hediff_Injury || h is Hediff_MissingPart);
 
     [Fact]
@@ -45,7 +38,7 @@ public class TechniqueTests
         Assert.Equal(new[] { "暗劲寸打", "夺取" }, Labels());
 
         qi.SetCooldown("Technique_SplittingFist", 100);
-        Assert.Equal("冷却中...", Command(pawn, "暗劲寸打").disabledReason);
+        Assert.Equal("冷却中...", TestHost.Command(pawn, "暗劲寸打").disabledReason);
     }
 
     [Fact]
@@ -56,7 +49,7 @@ public class TechniqueTests
         var qi = TestHost.Fighter(pawn, 1);
         var enemy = TestHost.Enemy("Foe", 6, 5);
         Find.TickManager.TogglePaused();
-        Command(pawn, "暗劲寸打").ProcessInput(Event.current);
+        TestHost.Command(pawn, "暗劲寸打").ProcessInput(Event.current);
         Assert.False(Find.Targeter.ClickTarget(TestHost.Enemy("Far", 15, 5)));
         Assert.True(Find.Targeter.ClickTarget(enemy));
         Assert.Equal(0f, Hurt(enemy));
@@ -90,7 +83,7 @@ public class TechniqueTests
         TestHost.NewGame();
         var pawn = TestHost.Colonist("Li", 10, 5, 5);
         TestHost.Fighter(pawn, 3);
-        Assert.Equal("尚未凝练刀罡", Command(pawn, "三阴戮妖刀").disabledReason);
+        Assert.Equal("尚未凝练刀罡", TestHost.Command(pawn, "三阴戮妖刀").disabledReason);
         TestHost.Tick(600);
         var aura = (Hediff_BladeAura)pawn.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoBladeAura"));
         Assert.Equal(10, aura.charges);
@@ -131,7 +124,7 @@ public class TechniqueTests
 
         qi.techLevels["QiSteal"] = 9;
         Use(pawn, "夺取", victim);
-        Assert.Null(Qi(victim));
+        Assert.Null(TestHost.QiBlood(victim));
         Assert.True(TestHost.Logged("Victim 的武道修为被 Li 彻底夺取"));
     }
 
@@ -195,8 +188,8 @@ public class TechniqueTests
         var pawn = TestHost.Colonist("Li", 10, 5, 5);
         var qi = TestHost.Fighter(pawn, 6);
         qi.revivalCharges = 0;
-        Assert.True(Command(pawn, "末日战狼").disabled);
-        Assert.True(Command(pawn, "气血分形").disabled);
+        Assert.True(TestHost.Command(pawn, "末日战狼").disabled);
+        Assert.True(TestHost.Command(pawn, "气血分形").disabled);
 
         qi.revivalCharges = 6;
         var enemy = TestHost.Enemy("Foe", 9, 5);
@@ -207,7 +200,7 @@ public class TechniqueTests
         Assert.Equal(0, qi.revivalCharges);
         var clone = TestHost.Map.mapPawns.AllPawnsSpawned.Last();
         Assert.Equal(pawns + 1, TestHost.Map.mapPawns.AllPawnsSpawned.Count);
-        Assert.Equal("PoXu", Qi(clone).realm.defName);
+        Assert.Equal("PoXu", TestHost.QiBlood(clone).realm.defName);
     }
 
     [Fact]
@@ -219,8 +212,8 @@ public class TechniqueTests
         Use(pawn, "元神出窍");
         var spirit = TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p != pawn && p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
         Assert.Equal(Faction.OfPlayer, spirit.Faction);
-        Assert.NotNull(Qi(spirit));
-        Command(pawn, "元神出窍").ProcessInput(Event.current);
+        Assert.NotNull(TestHost.QiBlood(spirit));
+        TestHost.Command(pawn, "元神出窍").ProcessInput(Event.current);
         TestHost.Tick(1);
         Assert.Single(TestHost.Map.mapPawns.AllPawnsSpawned, p => p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
     }
@@ -233,8 +226,8 @@ public class TechniqueTests
         TestHost.Fighter(pawn, 6);
         var host = TestHost.Colonist("Host", 5, 8, 5);
         Use(pawn, "传功", host);
-        Assert.Equal("PoXu", Qi(host).realm.defName);
-        Assert.Null(Qi(pawn));
+        Assert.Equal("PoXu", TestHost.QiBlood(host).realm.defName);
+        Assert.Null(TestHost.QiBlood(pawn));
         Assert.Equal("Li", host.Name.ToStringShort);
     }
 }

@@ -59,7 +59,7 @@ public static class TestHost
     public static Hediff_QiBlood Fighter(Pawn pawn, int order)
     {
         QiBloodSystem.TryGrantQiBlood(pawn);
-        var qi = (Hediff_QiBlood)pawn.health.hediffSet.GetFirstHediffOfDef(DefDatabase<HediffDef>.GetNamed("WudaoQiBlood"));
+        var qi = QiBlood(pawn);
         qi.realm = RealmProgression.GetRealmByOrder(order);
         qi.unlockedTechniques.AddRange(qi.realm.unlockedTechniques.Except(qi.unlockedTechniques).ToList());
         Tick(1);
@@ -73,6 +73,16 @@ public static class TestHost
     {
         if (Find.TickManager.Paused) Find.TickManager.TogglePaused();
         for (int i = 0; i < n; i++) Find.TickManager.DoSingleTick();
+    }
+
+    /// <summary>The pawn's qi-blood hediff read from its health, without the mod's per-tick cache.</summary>
+    public static Hediff_QiBlood QiBlood(Pawn pawn) => (Hediff_QiBlood)pawn.health.hediffSet.GetFirstHediffOfDef(Hediff("WudaoQiBlood"));
+
+    /// <summary>Drafts the pawn and returns its command with this label.</summary>
+    public static Command_Action Command(Pawn pawn, string label)
+    {
+        pawn.drafter.Drafted = true;
+        return pawn.GetGizmos().OfType<Command_Action>().Single(c => c.defaultLabel == label);
     }
 
     public static HediffDef Hediff(string defName) => DefDatabase<HediffDef>.GetNamed(defName);
