@@ -13,6 +13,7 @@ public static class Program
     private static Action screen;
     private static List<FloatMenuOption> menu;
     private static int logShown;
+    private static string typed;
 
     public static int Main(string[] args)
     {
@@ -27,6 +28,7 @@ public static class Program
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
             Console.WriteLine("> " + line);
+            typed = line;
             try { Run(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
             catch (Exception e) { Console.WriteLine("error: " + e.Message); }
             PrintLog();
@@ -108,7 +110,7 @@ public static class Program
                 break;
             case "click":
                 if (a[1].StartsWith("#")) UIRecorder.ClickAt(UIRecorder.Drawn.First(e => e.index == int.Parse(a[1].Substring(1))).rect.center);
-                else if (!UIRecorder.Click(string.Join(" ", a.Skip(1)))) throw new ArgumentException("nothing drawn with that label");
+                else if (!UIRecorder.Click(typed.Substring(typed.IndexOf(' ') + 1).TrimStart())) throw new ArgumentException("nothing drawn with that label");
                 Redraw();
                 break;
             case "slider":
