@@ -13,7 +13,6 @@ public static class Program
     private static Action screen;
     private static List<FloatMenuOption> menu;
     private static int logShown;
-    private static string typed;
 
     public static int Main(string[] args)
     {
@@ -28,8 +27,7 @@ public static class Program
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
             Console.WriteLine("> " + line);
-            typed = line;
-            try { Run(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
+            try { Run(line); }
             catch (Exception e) { Console.WriteLine("error: " + e.Message); }
             PrintLog();
         }
@@ -59,8 +57,9 @@ public static class Program
 
     private static Pawn FindPawn(string key) => FindThing(key) as Pawn ?? throw new ArgumentException("no pawn " + key);
 
-    private static void Run(string[] a)
+    private static void Run(string line)
     {
+        var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         switch (a[0])
         {
             case "spawn":
@@ -110,7 +109,7 @@ public static class Program
                 break;
             case "click":
                 if (a[1].StartsWith("#")) UIRecorder.ClickAt(UIRecorder.Drawn.First(e => e.index == int.Parse(a[1].Substring(1))).rect.center);
-                else if (!UIRecorder.Click(typed.Substring(typed.IndexOf(' ') + 1).TrimStart())) throw new ArgumentException("nothing drawn with that label");
+                else if (!UIRecorder.Click(line.Substring(line.IndexOf(' ') + 1).TrimStart())) throw new ArgumentException("nothing drawn with that label");
                 Redraw();
                 break;
             case "slider":
