@@ -37,6 +37,11 @@ namespace Wudao
         /// another counter.
         /// </summary>
         private static bool _inBladeRetaliation = false;
+        /// <summary>
+        /// Set while a knockback is applied, so its collision hits' own postfix cannot start
+        /// another knockback.
+        /// </summary>
+        private static bool _inKnockback = false;
 
         // 寂灭·末狼标记
         private static HediffDef WudaoDoomsdayWolfDef => _wudaoDoomsdayWolfDef ?? (_wudaoDoomsdayWolfDef = DefDatabase<HediffDef>.GetNamed("WudaoDoomsdayWolf", false));
@@ -260,7 +265,7 @@ namespace Wudao
                 // This branch runs only when even the first cell was blocked. The target and the
                 // first thing in that cell each take 5 blunt damage per cell of distance, e.g. 10
                 // for distance 2. These hits name the pusher as instigator, so they pass through
-                // this TakeDamage patch again.
+                // this TakeDamage patch again, where the knockback flag keeps them from pushing.
                 target.TakeDamage(new DamageInfo(DamageDefOf.Blunt, collisionDamage, 0.3f, -1, pusher));
                 IntVec3 collideCell = targetPos + step;
                 if (collideCell.InBounds(map))
@@ -359,8 +364,12 @@ namespace Wudao
                     if (dinfo.Weapon == null)
                     {
                         float knDist = attacker.Position.DistanceTo(victim.Position);
-                        if (knDist <= 2f && Rand.Chance(knLv * 0.12f))
-                            ApplyKnockback(attacker, victim, (knLv / 3) + 1);
+                        if (!_inKnockback && knDist <= 2f && Rand.Chance(knLv * 0.12f))
+                        {
+                            _inKnockback = true;
+                            try { ApplyKnockback(attacker, victim, (knLv / 3) + 1); }
+                            finally { _inKnockback = false; }
+                        }
                     }
                 }
 

@@ -291,7 +291,7 @@ namespace Verse
 
     public static class IntVec3Utility
     {
-        public static IntVec3 ToIntVec3(this Vector3 v) => new IntVec3(Mathf.FloorToInt(v.x), 0, Mathf.FloorToInt(v.z));
+        public static IntVec3 ToIntVec3(this Vector3 v) => new IntVec3((int)v.x, 0, (int)v.z);
     }
 
     public static class GenAdj

@@ -43,4 +43,19 @@ public class CombatTests
         fighter.TakeDamage(new DamageInfo(DamageDefOf.Cut, 10f, instigator: peer));
         Assert.False(TestHost.Logged("[damage] Peer took"));
     }
+
+    [Fact]
+    public void AKnockbackPunchOnABackedTargetGivesOneCollision()
+    {
+        TestHost.NewGame();
+        var fighter = TestHost.Colonist("Pusher", 12, 5, 5);
+        TestHost.Fighter(fighter, 3).passiveLevels["Knockback"] = 9;
+        var target = TestHost.Enemy("Front", 6, 5);
+        TestHost.Enemy("Back", 7, 5);
+
+        target.TakeDamage(new DamageInfo(DamageDefOf.Blunt, 9f, instigator: fighter));
+        Assert.Single(Log.Lines, l => l.Contains("[damage] Front took 20.0 Blunt"));
+        Assert.Single(Log.Lines, l => l.Contains("[damage] Back took 20.0 Blunt"));
+        Assert.False(target.Dead);
+    }
 }
