@@ -379,6 +379,8 @@ namespace Verse
         {
             State = PawnHealthState.Mobile;
             hediffSet.hediffs.RemoveAll(h => h.def == HediffDefOf.BloodLoss);
+            // Missing parts come back, as the game's resurrection does by default.
+            foreach (var missing in hediffSet.GetMissingPartsCommonAncestors()) RestorePart(missing.Part, checkStateChange: false);
             // A body that would die again at once is healed, worst wound first, until it would not.
             while (ShouldBeDeadFromLethalDamageThreshold())
             {

@@ -37,6 +37,21 @@ public class DeathRevivalTests
         Assert.Equal(1, TestHost.QiBlood(pawn).revivalCharges);
     }
 
+    [Fact]
+    public void AFighterKilledByALostVitalPartIsStoodUpWholeByACharge()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Heartless", 12, 5, 5);
+        TestHost.Fighter(pawn, 6).revivalCharges = 1;
+        var heart = pawn.RaceProps.body.AllParts.First(p => p.def.defName == "Heart");
+        pawn.health.AddHediff(HediffMaker.MakeHediff(HediffDefOf.MissingBodyPart, pawn, heart));
+        Assert.True(pawn.Dead);
+        TestHost.Tick(300);
+        Assert.Equal(PawnHealthState.Mobile, pawn.health.State);
+        Assert.Equal((6, 0), (TestHost.QiBlood(pawn).realm.order, TestHost.QiBlood(pawn).revivalCharges));
+        Assert.Empty(TestHost.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse));
+    }
+
     private static Pawn SummonSpirit(Pawn pawn)
     {
         TestHost.Fighter(pawn, 4);
