@@ -1,6 +1,6 @@
 /*
  * Harmony prefix on Thing.Destroy that refuses to destroy a corpse whose pawn has realm order 5 or
- * higher. Returning false skips the original Destroy, and the corpse's rotting is switched off as
+ * higher, unless that pawn is a spirit double (WudaoYuanShen). Returning false skips the original Destroy, and the corpse's rotting is switched off as
  * well. Every other thing, including corpses of lower realms, is destroyed as usual.
  */
 using HarmonyLib;
@@ -16,7 +16,8 @@ namespace Wudao
         {
             if (!(__instance is Corpse c)) return true;
             Pawn inner = c.InnerPawn;
-            if (inner == null) return true;
+            // A spirit double's corpse is destroyed like any other, so a killed double leaves no body.
+            if (inner == null || inner.health.hediffSet.HasHediff(DefDatabase<HediffDef>.GetNamed("WudaoYuanShen", false))) return true;
 
             Hediff_QiBlood qi = QiBloodSystem.GetQiBlood(inner);
             if (qi?.realm != null && qi.realm.order >= 5)

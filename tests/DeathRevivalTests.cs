@@ -52,9 +52,9 @@ public class DeathRevivalTests
         Assert.Empty(TestHost.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse));
     }
 
-    private static Pawn SummonSpirit(Pawn pawn)
+    private static Pawn SummonSpirit(Pawn pawn, int order = 4)
     {
-        TestHost.Fighter(pawn, 4);
+        TestHost.Fighter(pawn, order);
         TestHost.Command(pawn, "元神出窍").ProcessInput(Event.current);
         TestHost.Tick(1);
         return TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
@@ -83,12 +83,20 @@ public class DeathRevivalTests
     }
 
     [Fact]
-    public void AKilledSpiritDoubleLeavesNoBody()
+    public void AKilledSpiritDoubleLeavesNoBodyWhileARealmFiveBodyStays()
     {
-        TestHost.NewGame();
-        var spirit = SummonSpirit(TestHost.Colonist("Li", 12, 5, 5));
-        spirit.Kill(null);
-        Assert.Empty(TestHost.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse));
+        foreach (int order in new[] { 4, 5, 6 })
+        {
+            TestHost.NewGame();
+            var spirit = SummonSpirit(TestHost.Colonist("Li", 12, 5, 5), order);
+            spirit.Kill(null);
+            Assert.Empty(TestHost.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse));
+        }
+        var body = TestHost.Colonist("Body", 12, 8, 8);
+        TestHost.Fighter(body, 5);
+        body.Kill(null);
+        body.Corpse.Destroy();
+        Assert.Equal(new IntVec3(8, 0, 8), TestHost.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse).Single().Position);
     }
 
     [Fact]
