@@ -1,8 +1,9 @@
 /*
  * Keeps a map from each student pawn to one master and turns the realm gap between them into a
- * training multiplier. The map is a static dictionary, so every caller shares it, and nothing here
- * saves it with the game. OnMasterDied and OnStudentDied remove entries, and a master's death also
- * gives each of that master's students an ally-death memory.
+ * training multiplier. The map is a static dictionary, so every caller shares it; the nested game
+ * component saves it with the game and empties it for each new or loaded game. OnMasterDied and
+ * OnStudentDied remove entries, and a master's death also gives each of that master's students an
+ * ally-death memory.
  */
 using System.Collections.Generic;
 using RimWorld;
@@ -66,6 +67,23 @@ namespace Wudao
         public static void OnStudentDied(Pawn student)
         {
             apprenticeships.Remove(student);
+        }
+
+        public class GameComponent_Apprenticeship : GameComponent
+        {
+            public GameComponent_Apprenticeship(Game game) { apprenticeships.Clear(); }
+
+            public override void ExposeData()
+            {
+                var students = new List<Pawn>(apprenticeships.Keys);
+                var masters = new List<Pawn>(apprenticeships.Values);
+                Scribe_Collections.Look(ref students, "students", LookMode.Reference);
+                Scribe_Collections.Look(ref masters, "masters", LookMode.Reference);
+                if (Scribe.mode != LoadSaveMode.ResolvingCrossRefs || students == null || masters == null) return;
+                apprenticeships.Clear();
+                for (int i = 0; i < students.Count && i < masters.Count; i++)
+                    if (students[i] != null && masters[i] != null) apprenticeships[students[i]] = masters[i];
+            }
         }
     }
 }

@@ -60,7 +60,7 @@ namespace Wudao
             if (roll < 0.4f)
             {
                 h.qiBlood *= 0.2f;
-                pawn.needs?.mood?.thoughts?.memories?.TryGainMemory(ThoughtDefOf.DebugGood);
+                pawn.needs?.mood?.thoughts?.memories?.TryGainMemory(ThoughtDefOf.DebugBad);
             }
             else if (roll < 0.85f)
             {

@@ -1,7 +1,7 @@
 /*
  * Holds a static FIFO queue of actions and runs at most three of them per game tick. An exception
- * in one action is caught, so later actions still run. Because the queue is static, it outlives
- * any single game and is not saved.
+ * in one action is caught and logged, so later actions still run. Because the queue is static, it
+ * outlives any single game and is not saved.
  */
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ namespace Wudao
             while (processed < MaxPerTick && queue.Count > 0)
             {
                 try { queue.Dequeue()(); }
-                catch (Exception) { /* isolated, other damages unaffected */ }
+                catch (Exception ex) { Log.Error($"Wudao damage queue action error: {ex}"); /* isolated, other damages unaffected */ }
                 // The counter also advances when an action throws, so a failing action still uses
                 // one of the three slots.
                 processed++;

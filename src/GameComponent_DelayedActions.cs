@@ -1,6 +1,6 @@
 /*
  * Runs an action at once when the game is not paused. Otherwise it stores the action in a static
- * list, which the next game tick runs in full.
+ * list, which the next game tick runs in full. A new or loaded game starts with an empty list.
  */
 using System;
 using System.Collections.Generic;
@@ -12,7 +12,7 @@ namespace Wudao
     {
         private static readonly List<Action> queue = new List<Action>();
 
-        public GameComponent_DelayedActions(Game game) { }
+        public GameComponent_DelayedActions(Game game) { queue.Clear(); }
 
         public static void ExecuteWhenUnpaused(Action action)
         {
@@ -28,9 +28,12 @@ namespace Wudao
                 // for the next tick, and the list is never changed during enumeration.
                 var list = new List<Action>(queue);
                 queue.Clear();
-                // An exception from one action ends this loop, and the rest of the copy is not
-                // retried because the list was already cleared.
-                foreach (var a in list) a();
+                // An exception from one action is logged, and the rest of the copy still runs.
+                foreach (var a in list)
+                {
+                    try { a(); }
+                    catch (Exception ex) { Log.Error($"Wudao delayed action error: {ex}"); }
+                }
             }
         }
     }

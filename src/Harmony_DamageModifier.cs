@@ -231,9 +231,10 @@ namespace Wudao
             IntVec3 targetPos = target.Position;
             // 击飞方向：从施加者指向受害者（受击方被弹开）
             Vector3 direction = (targetPos - pushDir).ToVector3().normalized;
-            // The direction is reduced to one grid step. If that step comes out zero, as when both
-            // pawns share a cell, a random adjacent direction is used.
-            IntVec3 step = direction.ToIntVec3();
+            // The direction is rounded to one grid step, so a diagonal neighbour is pushed
+            // diagonally. If that step comes out zero, as when both pawns share a cell, a random
+            // adjacent direction is used.
+            IntVec3 step = new IntVec3(Mathf.RoundToInt(direction.x), 0, Mathf.RoundToInt(direction.z));
             if (step == IntVec3.Zero) step = GenAdj.AdjacentCells.RandomElement();
 
             bool hitSomething = false;
@@ -282,13 +283,15 @@ namespace Wudao
 
         /// <summary>
         /// Runs after vanilla has applied the hit, only for pawn-on-pawn damage where both sides
-        /// are alive. Passive damage dealt with no instigator, such as pressure and scar impact,
-        /// stops at the attacker check, so those effects cannot retrigger themselves.
+        /// are alive and no prefix dropped the hit. Passive damage dealt with no instigator, such
+        /// as pressure and scar impact, stops at the attacker check, so those effects cannot
+        /// retrigger themselves.
         /// </summary>
-        public static void Postfix(Thing __instance, DamageInfo dinfo)
+        public static void Postfix(Thing __instance, DamageInfo dinfo, bool __runOriginal)
         {
             try
             {
+                if (!__runOriginal) return; // 金刚/刀意挡下的攻击不触发任何效果
                 Pawn victim = __instance as Pawn;
                 if (victim == null) return;
                 if (reflectingPawns.Contains(victim)) return; // 反射中，不累积历练、不触发被动
@@ -460,12 +463,12 @@ namespace Wudao
             BodyDef body = victim.RaceProps?.body;
             if (body == null) return;
             if (_internalPartsCache == null) _internalPartsCache = new Dictionary<BodyDef, List<BodyPartRecord>>();
-            // The list of inside parts that have a parent is built once per BodyDef, from the
-            // first pawn seen with that body, and reused for later pawns of the same body.
+            // The list of inside parts that have a parent is built once per BodyDef from the body
+            // itself, and each hit keeps only those the victim still has.
             if (!_internalPartsCache.TryGetValue(body, out List<BodyPartRecord> physicalParts))
             {
                 physicalParts = new List<BodyPartRecord>();
-                foreach (BodyPartRecord p in victim.health.hediffSet.GetNotMissingParts())
+                foreach (BodyPartRecord p in body.AllParts)
                     if (p.depth == BodyPartDepth.Inside && p.parent != null)
                         physicalParts.Add(p);
                 _internalPartsCache[body] = physicalParts;
@@ -474,9 +477,9 @@ namespace Wudao
 
             // 选取若干内脏部位
             int internalLimit = 1 + (level / 2);
-            // Works on a copy so removing picked parts leaves the cache intact. 1 + level / 2
-            // distinct organs are hit, e.g. three at level 4.
-            List<BodyPartRecord> internalTargets = new List<BodyPartRecord>(physicalParts);
+            // Works on a copy of the victim's present organs so removing picked parts leaves the
+            // cache intact. 1 + level / 2 distinct organs are hit, e.g. three at level 4.
+            List<BodyPartRecord> internalTargets = physicalParts.Intersect(victim.health.hediffSet.GetNotMissingParts()).ToList();
             for (int i = 0; i < internalLimit && internalTargets.Count > 0; i++)
             {
                 BodyPartRecord target = internalTargets.RandomElement();

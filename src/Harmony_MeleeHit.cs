@@ -257,13 +257,13 @@ namespace Wudao
     public static class Harmony_PainOffsetSafety
     {
         /// <summary>
-        /// Replaces the getter entirely: the original never runs, and an injury with no current
-        /// stage reports zero pain.
+        /// An injury with a current stage reports that stage's pain and the original is skipped;
+        /// one with no stage keeps the original severity-based pain.
         /// </summary>
         public static bool Prefix(Hediff_Injury __instance, ref float __result)
         {
             __result = 0f;
-            if (__instance?.CurStage == null) return false;
+            if (__instance?.CurStage == null) return true;
             __result = __instance.CurStage.painOffset;
             return false;
         }
@@ -308,13 +308,21 @@ namespace Wudao
 
     /// <summary>
     /// Holds per-corpse revival state as plain public fields: the corpse, a tick countdown,
-    /// remaining charges and the realm def's name.
+    /// remaining charges and the realm def's name. It is saved with the game.
     /// </summary>
-    internal class PendingResurrection
+    internal class PendingResurrection : IExposable
     {
         public Corpse corpse;
         public int ticksRemaining;
         public int revivalCharges;
         public string realmDefName;
+
+        public void ExposeData()
+        {
+            Scribe_References.Look(ref corpse, "corpse");
+            Scribe_Values.Look(ref ticksRemaining, "ticksRemaining", 0);
+            Scribe_Values.Look(ref revivalCharges, "revivalCharges", 0);
+            Scribe_Values.Look(ref realmDefName, "realmDefName");
+        }
     }
 }

@@ -3,7 +3,8 @@
  * spends one charge, lets the death go ahead and queues the pawn. A game component waits for the
  * corpse, counts 180 ticks beside it, then revives the pawn with injuries, blood loss and missing
  * parts restored. The charge count and realm name travel with the queued entry, so they can be
- * written back if revival leaves the realm empty.
+ * written back if revival leaves the realm empty. Both queues are saved with the game, and loading
+ * a game replaces them.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -61,7 +62,8 @@ namespace Wudao
     public class GameComponent_Resurrection : GameComponent
     {
         /// <summary>
-        /// The lists are static, so every instance of the component works on the same queues.
+        /// The lists are static, so every instance of the component works on the same queues;
+        /// ExposeData saves them and, on loading, refills them from the save.
         /// </summary>
         private static readonly List<PendingResurrection> pending = new List<PendingResurrection>();
         // Queue used by Harmony prefix to enqueue dying pawns
@@ -74,6 +76,29 @@ namespace Wudao
         private static readonly List<string> queueRealmNames = new List<string>();
 
         public GameComponent_Resurrection(Game game) : base() { }
+
+        public override void ExposeData()
+        {
+            var saved = new List<PendingResurrection>(pending);
+            var savedPawns = new List<Pawn>(queuePawns);
+            var savedCharges = new List<int>(queueChargesRemaining);
+            var savedRealms = new List<string>(queueRealmNames);
+            Scribe_Collections.Look(ref saved, "pending", LookMode.Deep);
+            Scribe_Collections.Look(ref savedPawns, "queuePawns", LookMode.Reference);
+            Scribe_Collections.Look(ref savedCharges, "queueCharges", LookMode.Value);
+            Scribe_Collections.Look(ref savedRealms, "queueRealmNames", LookMode.Value);
+            if (Scribe.mode == LoadSaveMode.Saving) return;
+            Refill(pending, saved);
+            Refill(queuePawns, savedPawns);
+            Refill(queueChargesRemaining, savedCharges);
+            Refill(queueRealmNames, savedRealms);
+        }
+
+        private static void Refill<T>(List<T> list, List<T> loaded)
+        {
+            list.Clear();
+            if (loaded != null) list.AddRange(loaded);
+        }
 
         public static void QueueForResurrection(Pawn pawn, int remainingCharges, string realmName)
         {
@@ -150,7 +175,7 @@ namespace Wudao
 
             // Standup the pawn
             var resurrectParams = new ResurrectionParams();
-            ResurrectionUtility.TryResurrect(pawnToRevive, resurrectParams);
+            if (!ResurrectionUtility.TryResurrect(pawnToRevive, resurrectParams)) return;
 
             // Restore realm and revival charges
             if (!string.IsNullOrEmpty(pr.realmDefName))

@@ -43,6 +43,12 @@ namespace Wudao
             if (charges < 0 || charges > maxCharges) charges = maxCharges;
         }
 
+        /// <summary>
+        /// Severity follows the charge count, so an empty pool must not remove the hediff before
+        /// its daily refill; SyncBladeAura removes it when the pawn no longer qualifies.
+        /// </summary>
+        public override bool ShouldRemove => false;
+
         public bool CanUse() => charges > 0;
 
         public void Consume()

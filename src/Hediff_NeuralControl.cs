@@ -57,7 +57,7 @@ namespace Wudao
             // the pawn is dead.
             if (pawn != null && !pawn.Dead && !pawn.Destroyed)
             {
-                if (originalFaction != null)
+                if (pawn.Faction != originalFaction)
                     pawn.SetFaction(originalFaction);
                 if (pawn.drafter != null)
                     pawn.drafter.Drafted = false;

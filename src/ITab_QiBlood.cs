@@ -808,11 +808,12 @@ namespace Wudao
             if (cur > 0)
             {
                 // Each click refunds cur × 50 × 0.7 and lowers the level by one. At level 4 that
-                // returns 140 and leaves level 3. Reaching 0 removes the entry.
+                // returns 140 and leaves level 3. Level 1 is not refunded, because a shown
+                // technique gets it back for free.
                 float refund = cur * CostPerLevel * 0.7f;
                 Rect dnRect = new Rect(rightX, row.y + 12f, 44f, 28f);
-                DrawPixelButton(dnRect, "退", new Color(.4f, .1f, .1f), true);
-                if (Widgets.ButtonInvisible(dnRect))
+                DrawPixelButton(dnRect, "退", new Color(.4f, .1f, .1f), cur > 1);
+                if (cur > 1 && Widgets.ButtonInvisible(dnRect))
                 {
                     h.combatExp += refund;
                     h.techLevels[techName] = cur - 1;

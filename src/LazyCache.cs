@@ -28,7 +28,7 @@ namespace Wudao
 
         public T Get()
         {
-            if (Find.TickManager.TicksGame - _validTick > _cacheDurationTicks)
+            if ((long)Find.TickManager.TicksGame - _validTick > _cacheDurationTicks)
             {
                 _value = _factory();
                 _validTick = Find.TickManager.TicksGame;

@@ -164,12 +164,14 @@ namespace Wudao
             if (h == null || !h.CanBreakthrough)
                 return 0f;
 
-            // This uses only the base, experience and reserve terms. So the value shown can differ
-            // from the roll in TryBreakthrough, which also applies the settings multiplier and the
-            // prodigy and room bonuses.
+            // The same terms as the roll in TryBreakthrough, so the value shown is the chance rolled.
             float chance = 0.4f;
             chance += h.combatExp * 0.02f;
             chance += h.qiBlood / h.GetNextRealm().qiBloodCap * 0.15f;
+            chance *= WudaoMod.Settings.breakthroughChanceMultiplier;
+            if (pawn.story?.traits?.HasTrait(TraitDef.Named("WudaoProdigy")) ?? false) chance += 0.2f;
+            Room room = pawn.Map != null ? pawn.GetRoom() : null;
+            if (room != null && room.GetStat(RoomStatDefOf.Impressiveness) > 60f) chance += 0.1f;
 
             return Math.Max(0.05f, Math.Min(0.95f, chance));
         }

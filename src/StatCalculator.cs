@@ -76,8 +76,8 @@ namespace Wudao
             {
                 Stat(StatDefOf.PsychicSensitivity,        (0f     + 0.85f * p) * refinedMult),
                 Stat(StatDefOf.PainShockThreshold,        (0f     + 0.6f  * p) * refinedMult),
-                // 心智崩溃阈值：进度 p=1 时 +60%，乘练桩倍率
-                Stat(StatDefOf.MentalBreakThreshold,      (0f     + 0.6f  * p) * refinedMult),
+                // 心智崩溃阈值：进度 p=1 时 -60%，乘练桩倍率
+                Stat(StatDefOf.MentalBreakThreshold,      (0f     - 0.6f  * p) * refinedMult),
             });
             // The carrying capacity offset reaches 60 at p 1, far above the other offsets.
             list.Add(Stat(StatDefOf.CarryingCapacity, (1f + 59f * p) * refinedMult));

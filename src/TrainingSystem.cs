@@ -40,7 +40,7 @@ namespace Wudao
             else if (temp < 10f || temp > 30f) mult *= 0.7f;
 
             bool hasNoise = false;
-            var things = pawn.Map.listerThings.ThingsInGroup(ThingRequestGroup.BuildingFrame);
+            var things = pawn.Map.listerThings.ThingsInGroup(ThingRequestGroup.PowerTrader);
             foreach (var thing in things)
             {
                 if (thing.Position.DistanceTo(pawn.Position) < 10f)
@@ -49,8 +49,8 @@ namespace Wudao
                     if (comp?.PowerOn == true)
                     {
                         hasNoise = true;
-                        // One powered frame within 10 cells is enough to trigger the penalty,
-                        // which is a flat 0.85 however many frames there are.
+                        // One powered machine within 10 cells is enough to trigger the penalty,
+                        // which is a flat 0.85 however many machines there are.
                         break;
                     }
                 }

@@ -611,6 +611,7 @@ namespace Wudao
             // recreated immediately.
             if (techCooldowns == null) techCooldowns = new Dictionary<string, int>();
             Scribe_Collections.Look(ref unlockedTechniques, "unlockedTechniques", LookMode.Value);
+            if (unlockedTechniques == null) unlockedTechniques = new List<string>();
             Scribe_Values.Look(ref revivalCharges, "revivalCharges", 0);
             Scribe_Values.Look(ref corpseHealCounter, "corpseHealCounter", 0);
             Scribe_Values.Look(ref deathCount, "deathCount", 0);

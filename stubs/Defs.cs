@@ -395,7 +395,7 @@ namespace RimWorld
     [DefOf] public static class PawnKindDefOf { public static PawnKindDef Colonist; }
     [DefOf] public static class RoomStatDefOf { public static RoomStatDef Impressiveness, Cleanliness, Space, Beauty; }
     [DefOf] public static class SkillDefOf { public static SkillDef Melee; }
-    [DefOf] public static class ThoughtDefOf { public static ThoughtDef DebugGood, WitnessedDeathAlly; }
+    [DefOf] public static class ThoughtDefOf { public static ThoughtDef DebugBad, WitnessedDeathAlly; }
     [DefOf] public static class FactionDefOf { public static FactionDef PlayerColony, Pirate; }
     [DefOf] public static class ThingDefOf { public static ThingDef Human; }
     [DefOf] public static class XenotypeDefOf { public static XenotypeDef Baseliner; }

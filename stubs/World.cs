@@ -174,7 +174,7 @@ namespace Verse
         public List<Pawn> FreeColonistsSpawned => AllPawnsSpawned.Where(p => p.Faction != null && p.Faction.IsPlayer && !p.Dead).ToList();
     }
 
-    public enum ThingRequestGroup { Undefined, Everything, Pawn, Corpse, BuildingArtificial, BuildingFrame }
+    public enum ThingRequestGroup { Undefined, Everything, Pawn, Corpse, BuildingArtificial, PowerTrader }
 
     public struct ThingRequest
     {
@@ -198,6 +198,7 @@ namespace Verse
                 case ThingRequestGroup.Pawn: return t is Pawn;
                 case ThingRequestGroup.Corpse: return t is Corpse;
                 case ThingRequestGroup.BuildingArtificial: return t is Building;
+                case ThingRequestGroup.PowerTrader: return t.TryGetComp<CompPowerTrader>() != null;
                 default: return false;
             }
         }

@@ -58,6 +58,7 @@ public class BreakthroughTabTests
         Assert.Equal(200f * 0.5f * 0.2f, qi.qiBlood, 3);
         Assert.True(TestHost.Logged("突破失败，修为倒退至 暗劲"));
         Assert.True(TestHost.Logged("Li 走火入魔！"));
+        Assert.True(TestHost.Logged("[thought] Li gains DebugBad"));
     }
 
     [Fact]
@@ -120,6 +121,8 @@ public class BreakthroughTabTests
         ClickRow(384f + 22f, 26f);
         Assert.Equal(1, qi.techLevels["Charge"]);
         Assert.Equal(970f, qi.combatExp, 3);
+        ClickRow(384f + 22f, 26f);
+        Assert.Equal((1, 970f), (qi.techLevels["Charge"], qi.combatExp));
         ClickRow(24f + 9f, 17f);
         Assert.False(qi.techVisibilityOverrides["Charge"]);
         Assert.False(qi.IsTechniqueVisible("Charge"));

@@ -72,6 +72,7 @@ public class CultivationTests
         TestHost.Tick(600);
         Assert.True(pawn.GetStatValue(StatDefOf.MoveSpeed) > plain.GetStatValue(StatDefOf.MoveSpeed));
         Assert.True(pawn.GetStatValue(StatDefOf.IncomingDamageFactor) < plain.GetStatValue(StatDefOf.IncomingDamageFactor));
+        Assert.True(pawn.GetStatValue(StatDefOf.MentalBreakThreshold) < plain.GetStatValue(StatDefOf.MentalBreakThreshold));
         Assert.True(pawn.RaceProps.body.corePart.def.GetMaxHealth(pawn) > plain.RaceProps.body.corePart.def.GetMaxHealth(plain));
     }
 }

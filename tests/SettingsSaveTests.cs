@@ -127,6 +127,7 @@ public class SettingsSaveTests
         var force = (Hediff_ExplosionForce)HediffMaker.MakeHediff(TestHost.Hediff("WudaoExplosionForce"), enemy);
         force.stacks = 2; force.sourcePawn = pawn;
         enemy.health.AddHediff(force);
+        ApprenticeshipRelation.SetMaster(enemy, pawn);
 
         string State()
         {
@@ -138,12 +139,20 @@ public class SettingsSaveTests
             var ef = (Hediff_ExplosionForce)set.GetFirstHediffOfDef(TestHost.Hediff("WudaoExplosionForce"));
             return string.Join("|", q.realm.defName, q.qiBlood, q.combatExp, q.boneTalent, q.revivalCharges, string.Join(",", q.techLevels),
                 string.Join(",", q.techCooldowns), string.Join(",", q.techVisibilityOverrides), string.Join(",", q.unlockedTechniques),
-                aura.charges, nc.ticksRemaining, nc.controller.LabelShort, ef.stacks, ef.sourcePawn.LabelShort);
+                aura.charges, nc.ticksRemaining, nc.controller.LabelShort, ef.stacks, ef.sourcePawn.LabelShort,
+                ApprenticeshipRelation.GetMaster(Named("Foe"))?.LabelShort);
         }
         string before = State();
         var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "wudao-test-save.xml");
         Find.Game.Save(path);
         Game.Load(path);
         Assert.Equal(before, State());
+
+        var noList = System.Text.RegularExpressions.Regex.Replace(System.IO.File.ReadAllText(path), "<unlockedTechniques>.*?</unlockedTechniques>", "",
+            System.Text.RegularExpressions.RegexOptions.Singleline);
+        System.IO.File.WriteAllText(path, noList);
+        Game.Load(path);
+        TestHost.Tick(600);
+        Assert.Contains("HandBlade", TestHost.QiBlood(TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.LabelShort == "Li")).unlockedTechniques);
     }
 }
