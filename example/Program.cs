@@ -181,6 +181,7 @@ public static class Program
         var gizmos = pawn.GetGizmos().ToList();
         var gizmo = int.TryParse(key, out int n) ? gizmos[n] : gizmos.OfType<Command>().First(c => c.Label.Contains(key));
         var topLeft = new Vector2(0f, 0f);
+        Event.current.type = EventType.MouseDown;
         Event.current.button = right ? 1 : 0;
         Event.current.mousePosition = new Vector2(10f, 10f);
         UIRecorder.BeginFrame();

@@ -196,9 +196,10 @@ namespace Wudao
         public override GizmoResult GizmoOnGUI(Vector2 topLeft, float maxWidth, GizmoRenderParms parms)
         {
             var result = base.GizmoOnGUI(topLeft, maxWidth, parms);
-            // The base draw runs first; then a right mouse button event inside the gizmo's area
-            // builds the options, and an empty list opens no menu.
-            if (Event.current.button == 1 && rightClickOptions != null)
+            // The base draw runs first; then a right mouse-down event inside the gizmo's area
+            // builds the options, and an empty list opens no menu. The event is used up, so the
+            // other GUI passes of the same click open nothing.
+            if (Event.current.type == EventType.MouseDown && Event.current.button == 1 && rightClickOptions != null)
             {
                 // The hit area is the gizmo's width by 50 units down from its top-left corner.
                 var rect = new Rect(topLeft.x, topLeft.y, GetWidth(maxWidth), 50f);
@@ -207,6 +208,7 @@ namespace Wudao
                     var options = rightClickOptions();
                     if (options.Count > 0)
                         Find.WindowStack.Add(new FloatMenu(options));
+                    Event.current.Use();
                 }
             }
             return result;

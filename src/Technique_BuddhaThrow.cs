@@ -132,7 +132,8 @@ namespace Wudao
 
                 // 抓取后选择投掷地点
                 float throwRange = GetRange();
-                // Landing distance is measured from the caster, not from the grabbed pawn.
+                // Landing distance is measured from the caster, not from the grabbed pawn, and the
+                // landing cell must be walkable.
                 var throwParams = new TargetingParameters
                 {
                     canTargetLocations = true,
@@ -140,13 +141,14 @@ namespace Wudao
                     canTargetBuildings = false,
                     canTargetSelf = false,
                     mapObjectTargetsMustBeAutoAttackable = false,
-                    validator = t => pawn.Position.DistanceTo(t.Cell) <= throwRange
+                    validator = t => pawn.Position.DistanceTo(t.Cell) <= throwRange && t.Cell.Walkable(pawn.Map)
                 };
 
                 Find.Targeter.BeginTargeting(throwParams, (LocalTargetInfo throwTarget) =>
                 {
                     GameComponent_DelayedActions.ExecuteWhenUnpaused(() =>
                     {
+                        if (!CanExecute() || grabbed.Dead || !grabbed.Spawned) return;
                         DoThrow(grabbed, throwTarget.Cell);
                     });
                 }, (LocalTargetInfo t) =>

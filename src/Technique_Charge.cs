@@ -88,7 +88,7 @@ namespace Wudao
             {
                 GameComponent_DelayedActions.ExecuteWhenUnpaused(delegate
                 {
-                    if (!target.IsValid) return;
+                    if (!target.IsValid || !CanExecute()) return;
                     var targetCell = target.Cell;
 
                     // 计算半宽：techLevel 的 1/10 向上取整

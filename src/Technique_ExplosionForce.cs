@@ -96,7 +96,7 @@ namespace Wudao
                 GameComponent_DelayedActions.ExecuteWhenUnpaused(() =>
                 {
                     var targetPawn = target.Thing as Pawn;
-                    if (targetPawn == null || targetPawn.Dead || targetPawn == pawn) return;
+                    if (targetPawn == null || targetPawn.Dead || targetPawn == pawn || !CanExecute()) return;
 
                     var hediffDef = DefDatabase<HediffDef>.GetNamed("WudaoExplosionForce", true);
                     var existing = targetPawn.health.hediffSet.GetFirstHediffOfDef(hediffDef) as Hediff_ExplosionForce;
@@ -124,8 +124,8 @@ namespace Wudao
                     FleckMaker.ThrowDustPuff(targetPawn.DrawPos, pawn.Map, 2f);
                     MoteMaker.ThrowText(targetPawn.DrawPos, pawn.Map, $"炸劲入体 x{stacks}!", Color.red, 1.5f);
 
-                    // If the target died or vanished before the unpaused tick, the early return
-                    // above skips this cooldown and the XP gain.
+                    // If the target died or vanished, or the caster can no longer act, before the
+                    // unpaused tick, the early return above skips this cooldown and the XP gain.
                     SetCooldown(GetCooldownTicks());
                 });
             }, DrawRangeCircle, null, pawn);

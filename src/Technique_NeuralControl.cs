@@ -60,7 +60,7 @@ namespace Wudao
                 GameComponent_DelayedActions.ExecuteWhenUnpaused(delegate ()
                 {
                     Pawn ep = target.Thing as Pawn;
-                    if (ep == null || ep.Dead || ep == pawn) return;
+                    if (ep == null || ep.Dead || ep == pawn || !CanExecute()) return;
                     // If the control hediff def is absent, nothing happens and no cooldown is set.
                     HediffDef ncDef = DefDatabase<HediffDef>.GetNamed("WudaoNeuralControl", false);
                     if (ncDef == null) return;

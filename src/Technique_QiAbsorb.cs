@@ -54,7 +54,7 @@ namespace Wudao
             {
                 GameComponent_DelayedActions.ExecuteWhenUnpaused(delegate ()
                 {
-                    if (!target.IsValid) return;
+                    if (!target.IsValid || !CanExecute()) return;
 
                     float absorbed = 0f;
                     // The list is copied because Destroy removes things from the cell while it is

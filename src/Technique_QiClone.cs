@@ -51,13 +51,15 @@ namespace Wudao
             GameComponent_DelayedActions.ExecuteWhenUnpaused(delegate ()
             {
                 // 同帧完成: 扣血窍 → 刷出 → 覆盖属性
+                // Checked again, since a second press while paused may have spent the charges.
+                if (!CanExecute()) return;
                 CancelBusyStance();
                 // The charges are taken before the clone is generated.
                 qiBlood.revivalCharges -= CloneCost;
                 // A random offset is added on each axis. If the chosen cell is not walkable or
-                // lands on the caster, the cell to the east is used instead.
+                // lands on the caster, a walkable cell within 2 other than the caster's is used.
                 IntVec3 targetPos = pawn.Position + new IntVec3(Rand.Range(-2, 2), 0, Rand.Range(-2, 2));
-                if (!targetPos.Walkable(pawn.Map) || targetPos == pawn.Position) targetPos = pawn.Position + IntVec3.East;
+                if (!targetPos.Walkable(pawn.Map) || targetPos == pawn.Position) targetPos = CellFinder.RandomClosewalkCellNear(pawn.Position, pawn.Map, 2, c => c != pawn.Position);
 
                 Pawn clone;
                 // Generation runs inside SpawnGuard.AllowScope, which the using block disposes

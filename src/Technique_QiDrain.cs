@@ -86,7 +86,7 @@ namespace Wudao
                 GameComponent_DelayedActions.ExecuteWhenUnpaused(delegate ()
                 {
                     Pawn ep = target.Thing as Pawn;
-                    if (ep == null || ep.Dead || ep == pawn) return;
+                    if (ep == null || ep.Dead || ep == pawn || !CanExecute()) return;
 
                     // 可选部位: 核心部位与内脏除外
                     List<BodyPartRecord> bodyParts = ep.health.hediffSet.GetNotMissingParts().ToList();
@@ -136,8 +136,8 @@ namespace Wudao
                     if (qiGain > 0) qiBlood.AddQiBlood(qiGain);
                     // The null-conditionals skip the stagger for pawns without stance tracking.
                     ep.stances?.stagger?.StaggerFor(60, 0.17f);
-                    MoteMaker.ThrowText(pawn.DrawPos, pawn.Map, string.Format("+{0:F0} 气血", qiGain), Color.green, 2f);
-                    MoteMaker.ThrowText(ep.DrawPos, pawn.Map, string.Format("-{0}部位", remove), Color.red, 1.5f);
+                    MoteMaker.ThrowText(pawn.DrawPos, pawn.Map, string.Format("+{0:F1} 气血", qiGain), Color.green, 2f);
+                    MoteMaker.ThrowText(ep.DrawPos, pawn.Map, string.Format("-{0}部位", totalRemoved), Color.red, 1.5f);
                 });
             }, DrawRangeCircle, null, pawn);
         }

@@ -97,7 +97,7 @@ namespace Wudao
                     Pawn victim = target.Thing as Pawn;
                     // The target is checked again after the delay, because its state may have
                     // changed since the click.
-                    if (victim == null || victim == pawn || victim.Dead) return;
+                    if (victim == null || victim == pawn || victim.Dead || !CanExecute()) return;
                     var victimHediff = QiBloodSystem.GetQiBlood(victim);
                     if (victimHediff?.realm == null) return;
 

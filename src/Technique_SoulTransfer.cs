@@ -1,11 +1,13 @@
 /*
  * Lets a realm-6 fighter absorb a stronger corpse's realm or move all of its cultivation into a
- * living humanlike pawn. Every gizmo entry calls ExecuteTransfer, whose validator screens corpses
- * and living pawns by race and realm order. The chosen target is handled after the delayed-action
- * component runs the callback, inside a try block that logs any exception. Corpses go to
- * InheritFromCorpse, which overwrites the caster's data and consumes the body. Living pawns go to
- * TransferToLiving, which copies the caster's data onto the target, hands over blade-aura charges,
- * swaps names and strips the caster.
+ * living humanlike pawn. Every gizmo entry calls ExecuteTransfer with its mode, whose validator
+ * screens corpses and living pawns by range, race and realm order. The chosen target is handled
+ * after the delayed-action component runs the callback, inside a try block that logs any
+ * exception. Corpses go to InheritFromCorpse, which overwrites the caster's data and consumes the
+ * body. Living pawns go to TransferToLiving. In the "all" mode it copies the caster's data onto the
+ * target, hands over blade-aura charges, swaps names and strips the caster. The other modes give
+ * only the realm with its techniques, only the qi-blood pool, or only the blade aura, and the
+ * caster keeps its body and the rest.
  */
 using System;
 using System.Collections.Generic;
@@ -80,6 +82,7 @@ namespace Wudao
                     if (pawn == null || qiBlood?.realm == null) return false;
                     var targetThing = t.HasThing ? t.Thing : null;
                     if (targetThing == null) return false;
+                    if (pawn.Position.DistanceTo(targetThing.Position) > GetRange()) return false;
 
                     // A corpse qualifies only if its pawn was humanlike and had realm order 6 or
                     // more, strictly above the caster's; an equal-realm corpse is rejected.
@@ -117,7 +120,7 @@ namespace Wudao
                     {
                         // State is checked again after the delay. Any exception from either branch
                         // is logged and not rethrown.
-                        if (qiBlood == null || realm == null || pawn == null || pawn.Dead) return;
+                        if (qiBlood == null || realm == null || pawn == null || pawn.Dead || !CanExecute()) return;
                         if (!target.IsValid) return;
 
                         Thing thing = target.HasThing ? target.Thing : null;
@@ -133,7 +136,7 @@ namespace Wudao
                         Pawn targetPawn = thing as Pawn;
                         if (targetPawn != null && !targetPawn.Dead && targetPawn != pawn)
                         {
-                            TransferToLiving(targetPawn);
+                            TransferToLiving(targetPawn, mode);
                         }
                     }
                     catch (System.Exception ex)
@@ -182,8 +185,9 @@ namespace Wudao
                 pawn, MessageTypeDefOf.PositiveEvent);
         }
 
-        private void TransferToLiving(Pawn victim)
+        private void TransferToLiving(Pawn victim, string mode)
         {
+            bool all = mode == "all", givesRealm = all || mode == "realm";
             // 保存原身数据
             string realmDefName = realm.defName;
             // All caster data is captured into locals first, because the caster's hediff is
@@ -212,20 +216,21 @@ namespace Wudao
                 victim.health.AddHediff(victimHediff);
             }
 
-            victimHediff.realm = DefDatabase<WudaoRealmDef>.GetNamed(realmDefName);
-            victimHediff.qiBlood = qb;
-            victimHediff.combatExp = ce;
-            victimHediff.revivalCharges = rc;
-            victimHediff.unlockedTechniques = new List<string>(techniques);
-            victimHediff.passiveLevels = new Dictionary<string, int>(passives);
-            victimHediff.techLevels = new Dictionary<string, int>(techLevels);
-            victimHediff.boneTalent = bone;
-            victimHediff.comprehension = comp;
+            if (givesRealm) victimHediff.realm = DefDatabase<WudaoRealmDef>.GetNamed(realmDefName);
+            if (all || mode == "qi") victimHediff.qiBlood = qb;
+            if (all) { victimHediff.combatExp = ce; victimHediff.revivalCharges = rc; }
+            if (givesRealm)
+            {
+                victimHediff.unlockedTechniques = new List<string>(techniques);
+                victimHediff.passiveLevels = new Dictionary<string, int>(passives);
+                victimHediff.techLevels = new Dictionary<string, int>(techLevels);
+            }
+            if (all) { victimHediff.boneTalent = bone; victimHediff.comprehension = comp; }
             // Clearing the victim's technique cooldowns lets the new body act at once.
             victimHediff.techCooldowns.Clear();
 
             var bladeAuraDef = DefDatabase<HediffDef>.GetNamed("WudaoBladeAura", false);
-            if (bladeAuraDef != null)
+            if (bladeAuraDef != null && (all || mode == "blade"))
             {
                 // Blade-aura charges and maximum move across, creating an aura on the victim if it
                 // has none. The caster's aura is then removed, so the charges end up in one body.
@@ -242,6 +247,16 @@ namespace Wudao
                     transferredAura.maxCharges = donorAura.maxCharges;
                     pawn.health.RemoveHediff(donorAura);
                 }
+            }
+
+            if (!all)
+            {
+                // A partial transfer is no possession: the caster stays in its body, spends the
+                // qi-blood it gave and starts the cooldown.
+                if (mode == "qi") qiBlood.qiBlood = 0f;
+                SetCooldown(GetCooldownTicks());
+                Messages.Message($"{pawn.LabelShort} 传功于 {victim.LabelShort}。", victim, MessageTypeDefOf.PositiveEvent);
+                return;
             }
 
             // 被害者转敌为友

@@ -87,6 +87,8 @@ namespace Wudao
             if (!CanExecute()) return;
             GameComponent_DelayedActions.ExecuteWhenUnpaused(() =>
             {
+                // Checked again, so presses queued while paused stop at the double cap.
+                if (!CanExecute()) return;
                 CancelBusyStance();
 
                 // 生成元神分身

@@ -103,11 +103,15 @@ namespace UnityEngine
         public static Color color = Color.white;
     }
 
+    public enum EventType { MouseDown, Used }
+
     public class Event
     {
+        public EventType type;
         public int button;
         public Vector2 mousePosition;
         public static Event current = new Event();
+        public void Use() => type = EventType.Used;
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }

@@ -93,6 +93,10 @@ public class TechniqueTests
         Use(pawn, "三阴戮妖刀", first);
         Assert.True(Hurt(first) > 0f && Hurt(second) > 0f);
         Assert.True(aura.charges < 9);
+
+        while (aura.CanUse()) aura.Consume();
+        TestHost.Tick(1);
+        Assert.Same(aura, pawn.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoBladeAura")));
     }
 
     [Fact]
@@ -102,6 +106,11 @@ public class TechniqueTests
         var pawn = TestHost.Colonist("Li", 10, 5, 5);
         var qi = TestHost.Fighter(pawn, 2);
         var enemy = TestHost.Enemy("Foe", 6, 5);
+        TestHost.SpawnThing("Wall", 9, 6);
+        Find.TickManager.TogglePaused();
+        TestHost.Command(pawn, "释迦掷象").ProcessInput(Event.current);
+        Assert.True(Find.Targeter.ClickTarget(enemy));
+        Assert.False(Find.Targeter.ClickTarget(new IntVec3(9, 0, 6)));
         Use(pawn, "释迦掷象", enemy, new IntVec3(9, 0, 5));
         Assert.Equal(new IntVec3(9, 0, 5), enemy.Position);
         Assert.True(Hurt(enemy) > 0f);
@@ -179,6 +188,14 @@ public class TechniqueTests
         Use(pawn, "爆炸劲", enemy);
         Assert.NotNull(enemy.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoNeuralControl")));
         Assert.NotNull(enemy.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoExplosionForce")));
+
+        var wild = TestHost.Enemy("Wild", 5, 8);
+        wild.SetFaction(null);
+        Use(pawn, "精神操控", wild);
+        Assert.Equal(Faction.OfPlayer, wild.Faction);
+        ((Hediff_NeuralControl)wild.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoNeuralControl"))).ticksRemaining = 1;
+        TestHost.Tick(1);
+        Assert.Null(wild.Faction);
     }
 
     [Fact]
@@ -196,6 +213,8 @@ public class TechniqueTests
         Use(pawn, "末日战狼", enemy);
         Assert.NotNull(enemy.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoDoomsdayWolf")));
         int pawns = TestHost.Map.mapPawns.AllPawnsSpawned.Count;
+        Find.TickManager.TogglePaused();
+        TestHost.Command(pawn, "气血分形").ProcessInput(Event.current);
         Use(pawn, "气血分形");
         Assert.Equal(0, qi.revivalCharges);
         var clone = TestHost.Map.mapPawns.AllPawnsSpawned.Last();
@@ -209,6 +228,8 @@ public class TechniqueTests
         TestHost.NewGame();
         var pawn = TestHost.Colonist("Li", 10, 5, 5);
         TestHost.Fighter(pawn, 4);
+        Find.TickManager.TogglePaused();
+        TestHost.Command(pawn, "元神出窍").ProcessInput(Event.current);
         Use(pawn, "元神出窍");
         var spirit = TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p != pawn && p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
         Assert.Equal(Faction.OfPlayer, spirit.Faction);
@@ -229,5 +250,45 @@ public class TechniqueTests
         Assert.Equal("PoXu", TestHost.QiBlood(host).realm.defName);
         Assert.Null(TestHost.QiBlood(pawn));
         Assert.Equal("Li", host.Name.ToStringShort);
+    }
+
+    [Fact]
+    public void QiCloneHemmedInAtTheMapEdgeStandsOnAFreeCell()
+    {
+        TestHost.NewGame();
+        int edge = TestHost.Map.Size.x - 1;
+        var pawn = TestHost.Colonist("Li", 10, edge, 0);
+        TestHost.Fighter(pawn, 6).revivalCharges = 5;
+        for (int x = edge - 2; x <= edge; x++)
+            for (int z = 0; z < 2; z++)
+                if (x != edge || z != 0) TestHost.SpawnThing("Wall", x, z);
+        Use(pawn, "气血分形");
+        var clone = TestHost.Map.mapPawns.AllPawnsSpawned.Last();
+        Assert.NotSame(pawn, clone);
+        Assert.True(clone.Position.Walkable(TestHost.Map) && clone.Position != pawn.Position);
+    }
+
+    [Fact]
+    public void SoulTransferRightClickMenuPassesOnlyTheChosenPart()
+    {
+        TestHost.NewGame();
+        var pawn = TestHost.Colonist("Li", 10, 5, 5);
+        var qi = TestHost.Fighter(pawn, 6);
+        qi.qiBlood = 500f;
+        var host = TestHost.Colonist("Host", 5, 8, 5);
+        Find.TickManager.TogglePaused();
+        var cmd = (Command_ActionWithRightClick)TestHost.Command(pawn, "传功");
+        Event.current.type = EventType.MouseDown;
+        Event.current.button = 1;
+        Event.current.mousePosition = new Vector2(10f, 10f);
+        cmd.GizmoOnGUI(Vector2.zero, 600f, new GizmoRenderParms());
+        cmd.GizmoOnGUI(Vector2.zero, 600f, new GizmoRenderParms());
+        Event.current.button = 0;
+        var menu = Assert.Single(Find.WindowStack.Windows.OfType<FloatMenu>());
+        menu.options.Single(o => o.Label == "只传气血").Chosen();
+        Assert.True(Find.Targeter.ClickTarget(host));
+        TestHost.Tick(1);
+        Assert.Equal(500f, TestHost.QiBlood(host).qiBlood);
+        Assert.Equal(("Li", "PoXu", 0f), (pawn.Name.ToStringShort, TestHost.QiBlood(pawn).realm.defName, TestHost.QiBlood(pawn).qiBlood));
     }
 }
