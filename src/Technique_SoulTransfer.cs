@@ -6,8 +6,9 @@
  * exception. Corpses go to InheritFromCorpse, which overwrites the caster's data and consumes the
  * body. Living pawns go to TransferToLiving. In the "all" mode it copies the caster's data onto the
  * target, hands over blade-aura charges, swaps names and strips the caster. The other modes give
- * only the realm with its techniques, only the qi-blood pool, or only the blade aura, and the
- * caster keeps its body and the rest.
+ * only the realm with its techniques, only the qi-blood pool (to a pawn with a realm), or only the
+ * blade-aura charges (to a pawn with an aura), adding them to its own; the caster keeps its body
+ * and the rest.
  */
 using System;
 using System.Collections.Generic;
@@ -98,7 +99,8 @@ namespace Wudao
                     }
 
                     // A living humanlike pawn qualifies if it has a realm below the caster's or no
-                    // realm at all. A pawn with no QiBlood hediff passes.
+                    // realm at all. A pawn with no QiBlood hediff passes, except for only qi-blood,
+                    // which needs a realm, and only the blade aura, which needs an aura.
                     Pawn targetPawn = targetThing as Pawn;
                     if (targetPawn != null && !targetPawn.Dead && targetPawn != pawn)
                     {
@@ -106,6 +108,8 @@ namespace Wudao
                         var targetQb = QiBloodSystem.GetQiBlood(targetPawn);
                         if (targetQb?.realm != null && realm != null && targetQb.realm.order >= realm.order)
                             return false;
+                        if (mode == "qi" && targetQb?.realm == null) return false;
+                        if (mode == "blade" && targetPawn.health.hediffSet.GetFirstHediffOfDef(DefDatabase<HediffDef>.GetNamed("WudaoBladeAura", false)) == null) return false;
                         return true;
                     }
                     return false;
@@ -217,7 +221,8 @@ namespace Wudao
             }
 
             if (givesRealm) victimHediff.realm = DefDatabase<WudaoRealmDef>.GetNamed(realmDefName);
-            if (all || mode == "qi") victimHediff.qiBlood = qb;
+            if (all) victimHediff.qiBlood = qb;
+            else if (mode == "qi") victimHediff.AddQiBlood(qb);
             if (all) { victimHediff.combatExp = ce; victimHediff.revivalCharges = rc; }
             if (givesRealm)
             {
@@ -233,7 +238,8 @@ namespace Wudao
             if (bladeAuraDef != null && (all || mode == "blade"))
             {
                 // Blade-aura charges and maximum move across, creating an aura on the victim if it
-                // has none. The caster's aura is then removed, so the charges end up in one body.
+                // has none. The caster's aura is then removed, so the charges end up in one body. A
+                // partial transfer adds the charges to the victim's own and empties the caster's.
                 var donorAura = pawn.health.hediffSet.GetFirstHediffOfDef(bladeAuraDef) as Hediff_BladeAura;
                 if (donorAura != null)
                 {
@@ -243,9 +249,10 @@ namespace Wudao
                         transferredAura = (Hediff_BladeAura)HediffMaker.MakeHediff(bladeAuraDef, victim);
                         victim.health.AddHediff(transferredAura);
                     }
-                    transferredAura.charges = donorAura.charges;
-                    transferredAura.maxCharges = donorAura.maxCharges;
-                    pawn.health.RemoveHediff(donorAura);
+                    transferredAura.charges = all ? donorAura.charges : transferredAura.charges + donorAura.charges;
+                    if (all) transferredAura.maxCharges = donorAura.maxCharges;
+                    if (all) pawn.health.RemoveHediff(donorAura);
+                    else donorAura.charges = 0;
                 }
             }
 

@@ -275,7 +275,9 @@ public class TechniqueTests
         var pawn = TestHost.Colonist("Li", 10, 5, 5);
         var qi = TestHost.Fighter(pawn, 6);
         qi.qiBlood = 500f;
-        var host = TestHost.Colonist("Host", 5, 8, 5);
+        var host = TestHost.Colonist("Host", 20, 8, 5);
+        var hostQi = TestHost.Fighter(host, 1);
+        hostQi.qiBlood = 100f;
         Find.TickManager.TogglePaused();
         var cmd = (Command_ActionWithRightClick)TestHost.Command(pawn, "传功");
         Event.current.type = EventType.MouseDown;
@@ -288,7 +290,7 @@ public class TechniqueTests
         menu.options.Single(o => o.Label == "只传气血").Chosen();
         Assert.True(Find.Targeter.ClickTarget(host));
         TestHost.Tick(1);
-        Assert.Equal(500f, TestHost.QiBlood(host).qiBlood);
+        Assert.Equal(600f, hostQi.qiBlood);
         Assert.Equal(("Li", "PoXu", 0f), (pawn.Name.ToStringShort, TestHost.QiBlood(pawn).realm.defName, TestHost.QiBlood(pawn).qiBlood));
     }
 }
