@@ -38,8 +38,8 @@ namespace Wudao
             // 此处 tick 级缓存减少到 1 次 GetFirstHediffOfDef 调用/pawn/tick
             int currentTick = Find.TickManager.TicksGame;
             // The whole dictionary is replaced on the first call of each new tick, so entries
-            // never outlive a tick. Null results are cached too. After TryGrantQiBlood adds the
-            // hediff, GetQiBlood keeps returning null for that pawn until the next tick.
+            // never outlive a tick. Null results are cached too; TryGrantQiBlood puts the hediff
+            // it adds into the cache, so the pawn reads as a fighter at once.
             if (currentTick != _cacheTick)
             {
                 _cacheTick = currentTick;
@@ -79,6 +79,7 @@ namespace Wudao
             qiBlood.comprehension = Rand.Range(0.8f, 1.5f);
             
             pawn.health.AddHediff(qiBlood);
+            _qiBloodCache[pawn] = qiBlood;
             return true;
         }
 
@@ -94,8 +95,7 @@ namespace Wudao
             Hediff_QiBlood qiBlood = GetQiBlood(pawn);
             if (qiBlood == null)
             {
-                // With no hediff yet, the call only attempts the grant and yields no gain. Because
-                // of the per-tick cache, the new hediff is first seen on a later tick.
+                // With no hediff yet, the call only attempts the grant and yields no gain.
                 EnsureQiBloodExists(pawn);
                 return;
             }

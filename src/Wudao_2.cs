@@ -230,10 +230,10 @@ namespace Wudao
                     if (realm.immuneToDisease) RemoveDiseases();
                     if (realm.order >= 4) HealChronicConditions();
                     if (realm.canRegenerateLimbs) RegenerateLimbs();
-                    // Any positive noEatDays refills food to full on each run. The day count
-                    // itself is not used here.
+                    // Any positive noEatDays refills food to full on each run, to the realm-raised
+                    // maximum. The day count itself is not used here.
                     if (realm.noEatDays > 0 && pawn.needs?.food != null)
-                        pawn.needs.food.CurLevel = 1f;
+                        pawn.needs.food.CurLevel = pawn.needs.food.MaxLevel;
                 }
             }
         }
@@ -602,6 +602,8 @@ namespace Wudao
         public override void ExposeData()
         {
             base.ExposeData();
+            // Combat experience still waiting in the batch is added before anything is written.
+            if (Scribe.mode == LoadSaveMode.Saving) QiBloodSystem.FlushCombatExpBatches();
             Scribe_Values.Look(ref qiBlood, "qiBlood", 0f);
             Scribe_Defs.Look(ref realm, "realm");
             Scribe_Values.Look(ref combatExp, "combatExp", 0f);

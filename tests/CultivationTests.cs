@@ -12,8 +12,10 @@ public class CultivationTests
         TestHost.NewGame();
         var pawn = TestHost.Colonist("Li", 20, 5, 5);
         var manual = TestHost.SpawnThing("WudaoManual", 6, 5);
+        var second = TestHost.SpawnThing("WudaoManual", 4, 5);
 
         FloatMenuMakerMap.ChoicesFor(manual, pawn).Single(o => o.Label == "阅读").Chosen();
+        Assert.Contains("已是武者", FloatMenuMakerMap.ChoicesFor(second, pawn).Single().Label);
         TestHost.Tick(1);
 
         var qi = QiBloodSystem.GetQiBlood(pawn);
@@ -55,6 +57,9 @@ public class CultivationTests
         foreach (var def in new[] { "WudaoVajraBody", "WudaoImmovable", "WudaoWuFaWuNian", "WudaoQiBloodStats" })
             Assert.NotNull(pawn.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff(def)));
         Assert.DoesNotContain("DarkJinStrike", qi.unlockedTechniques);
+        pawn.needs.food.CurLevel = 0.5f;
+        TestHost.Tick(7200);
+        Assert.True(pawn.needs.food.CurLevelPercentage > 0.5f);
 
         qi.realm = RealmProgression.GetRealmByOrder(3);
         TestHost.Tick(600);
