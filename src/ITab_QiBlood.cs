@@ -817,7 +817,6 @@ namespace Wudao
                 {
                     h.combatExp += refund;
                     h.techLevels[techName] = cur - 1;
-                    if (cur - 1 <= 0) h.techLevels.Remove(techName);
                 }
                 // Moves the upgrade button 50 px right so it sits beside the demote button.
                 rightX += 50f;

@@ -53,30 +53,7 @@ namespace Wudao
             if (nextRealm == null)
                 return false;
 
-            // story 10：计算突破概率
-            // 基础概率 40%，根据战斗经验和心气血储备增加
-            float chance = 0.4f;
-            chance += qiBlood.combatExp * 0.02f;
-            chance += qiBlood.qiBlood / nextRealm.qiBloodCap * 0.15f;
-            // The settings multiplier scales only the base, experience and reserve terms; the
-            // prodigy and room bonuses are added after it. For example, combatExp 10 and qiBlood
-            // 50 against a next cap of 100 give 0.4 + 0.2 + 0.075 = 0.675. The prodigy trait makes
-            // that 0.875, a room above 60 makes 0.975, and the clamp brings it to 0.95.
-            chance *= WudaoMod.Settings.breakthroughChanceMultiplier;
-
-            // story 19：带有修行天赋的人 +20% 成功率
-            if (pawn.story?.traits?.HasTrait(TraitDef.Named("WudaoProdigy")) ?? false)
-                chance += 0.2f;
-
-            // 如果在寺庙突破，额外加成
-            if (pawn.Map != null)
-            {
-                Room room = pawn.GetRoom();
-                if (room != null && room.GetStat(RoomStatDefOf.Impressiveness) > 60f)
-                    chance += 0.1f;
-            }
-
-            chance = Math.Max(0.05f, Math.Min(0.95f, chance));
+            float chance = GetBreakthroughChance(pawn);
 
             if (Rand.Chance(chance))
             {
@@ -164,14 +141,29 @@ namespace Wudao
             if (h == null || !h.CanBreakthrough)
                 return 0f;
 
-            // The same terms as the roll in TryBreakthrough, so the value shown is the chance rolled.
+            // TryBreakthrough rolls this same value, so the chance shown is the chance rolled.
+            // story 10：计算突破概率
+            // 基础概率 40%，根据战斗经验和心气血储备增加
             float chance = 0.4f;
             chance += h.combatExp * 0.02f;
             chance += h.qiBlood / h.GetNextRealm().qiBloodCap * 0.15f;
+            // The settings multiplier scales only the base, experience and reserve terms; the
+            // prodigy and room bonuses are added after it. For example, combatExp 10 and qiBlood
+            // 50 against a next cap of 100 give 0.4 + 0.2 + 0.075 = 0.675. The prodigy trait makes
+            // that 0.875, a room above 60 makes 0.975, and the clamp brings it to 0.95.
             chance *= WudaoMod.Settings.breakthroughChanceMultiplier;
-            if (pawn.story?.traits?.HasTrait(TraitDef.Named("WudaoProdigy")) ?? false) chance += 0.2f;
-            Room room = pawn.Map != null ? pawn.GetRoom() : null;
-            if (room != null && room.GetStat(RoomStatDefOf.Impressiveness) > 60f) chance += 0.1f;
+
+            // story 19：带有修行天赋的人 +20% 成功率
+            if (pawn.story?.traits?.HasTrait(TraitDef.Named("WudaoProdigy")) ?? false)
+                chance += 0.2f;
+
+            // 如果在寺庙突破，额外加成
+            if (pawn.Map != null)
+            {
+                Room room = pawn.GetRoom();
+                if (room != null && room.GetStat(RoomStatDefOf.Impressiveness) > 60f)
+                    chance += 0.1f;
+            }
 
             return Math.Max(0.05f, Math.Min(0.95f, chance));
         }

@@ -250,8 +250,7 @@ namespace Wudao
                         victim.health.AddHediff(transferredAura);
                     }
                     transferredAura.charges = all ? donorAura.charges : transferredAura.charges + donorAura.charges;
-                    if (all) transferredAura.maxCharges = donorAura.maxCharges;
-                    if (all) pawn.health.RemoveHediff(donorAura);
+                    if (all) { transferredAura.maxCharges = donorAura.maxCharges; pawn.health.RemoveHediff(donorAura); }
                     else donorAura.charges = 0;
                 }
             }
