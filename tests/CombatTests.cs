@@ -26,10 +26,8 @@ public class CombatTests
         Assert.Equal(before + 10f * 0.1f * 2f * qi.comprehension, qi.combatExp, 3);
 
         enemy.TakeDamage(new DamageInfo(DamageDefOf.Cut, 10f, instigator: fighter));
-        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "wudao-exp-save.xml");
-        Find.Game.Save(path);
-        Game.Load(path);
-        var loaded = TestHost.QiBlood(TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.LabelShort == "Li"));
+        TestHost.SaveAndLoad();
+        var loaded = TestHost.QiBlood(TestHost.Named("Li"));
         Assert.Equal(before + 2f * 10f * 0.1f * 2f * qi.comprehension, loaded.combatExp, 3);
     }
 

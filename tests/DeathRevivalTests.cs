@@ -32,11 +32,9 @@ public class DeathRevivalTests
         pawn.Kill(null);
         TestHost.Tick(100);
         Assert.True(pawn.Dead);
-        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "wudao-revival-save.xml");
-        Find.Game.Save(path);
-        Game.Load(path);
+        TestHost.SaveAndLoad();
         TestHost.Tick(200);
-        pawn = TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.LabelShort == "A");
+        pawn = TestHost.Named("A");
         Assert.False(pawn.Dead);
         Assert.Equal(1, TestHost.QiBlood(pawn).revivalCharges);
     }

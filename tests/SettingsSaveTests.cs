@@ -131,21 +131,18 @@ public class SettingsSaveTests
 
         string State()
         {
-            Pawn Named(string name) => TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.LabelShort == name);
-            var q = TestHost.QiBlood(Named("Li"));
-            var set = Named("Foe").health.hediffSet;
-            var aura = (Hediff_BladeAura)Named("Li").health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoBladeAura"));
+            var q = TestHost.QiBlood(TestHost.Named("Li"));
+            var set = TestHost.Named("Foe").health.hediffSet;
+            var aura = (Hediff_BladeAura)TestHost.Named("Li").health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoBladeAura"));
             var nc = (Hediff_NeuralControl)set.GetFirstHediffOfDef(TestHost.Hediff("WudaoNeuralControl"));
             var ef = (Hediff_ExplosionForce)set.GetFirstHediffOfDef(TestHost.Hediff("WudaoExplosionForce"));
             return string.Join("|", q.realm.defName, q.qiBlood, q.combatExp, q.boneTalent, q.revivalCharges, string.Join(",", q.techLevels),
                 string.Join(",", q.techCooldowns), string.Join(",", q.techVisibilityOverrides), string.Join(",", q.unlockedTechniques),
                 aura.charges, nc.ticksRemaining, nc.controller.LabelShort, ef.stacks, ef.sourcePawn.LabelShort,
-                ApprenticeshipRelation.GetMaster(Named("Foe"))?.LabelShort);
+                ApprenticeshipRelation.GetMaster(TestHost.Named("Foe"))?.LabelShort);
         }
         string before = State();
-        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "wudao-test-save.xml");
-        Find.Game.Save(path);
-        Game.Load(path);
+        var path = TestHost.SaveAndLoad();
         Assert.Equal(before, State());
 
         var noList = System.Text.RegularExpressions.Regex.Replace(System.IO.File.ReadAllText(path), "<unlockedTechniques>.*?</unlockedTechniques>", "",
@@ -153,6 +150,6 @@ public class SettingsSaveTests
         System.IO.File.WriteAllText(path, noList);
         Game.Load(path);
         TestHost.Tick(600);
-        Assert.Contains("HandBlade", TestHost.QiBlood(TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p.LabelShort == "Li")).unlockedTechniques);
+        Assert.Contains("HandBlade", TestHost.QiBlood(TestHost.Named("Li")).unlockedTechniques);
     }
 }

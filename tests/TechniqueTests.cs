@@ -8,13 +8,19 @@ using Xunit;
 
 public class TechniqueTests
 {
-    /// <summary>Clicks the command while the game is paused, answers each target request, then runs one tick.</summary>
-    private static void Use(Pawn pawn, string label, params LocalTargetInfo[] targets)
+    /// <summary>Pauses the game and clicks the command, which must be enabled.</summary>
+    private static void Press(Pawn pawn, string label)
     {
         if (!Find.TickManager.Paused) Find.TickManager.TogglePaused();
         var cmd = TestHost.Command(pawn, label);
         Assert.False(cmd.disabled, cmd.disabledReason);
         cmd.ProcessInput(Event.current);
+    }
+
+    /// <summary>Clicks the command while the game is paused, answers each target request, then runs one tick.</summary>
+    private static void Use(Pawn pawn, string label, params LocalTargetInfo[] targets)
+    {
+        Press(pawn, label);
         foreach (var t in targets) Assert.True(Find.Targeter.ClickTarget(t));
         TestHost.Tick(1);
     }
@@ -107,8 +113,7 @@ public class TechniqueTests
         var qi = TestHost.Fighter(pawn, 2);
         var enemy = TestHost.Enemy("Foe", 6, 5);
         TestHost.SpawnThing("Wall", 9, 6);
-        Find.TickManager.TogglePaused();
-        TestHost.Command(pawn, "释迦掷象").ProcessInput(Event.current);
+        Press(pawn, "释迦掷象");
         Assert.True(Find.Targeter.ClickTarget(enemy));
         Assert.False(Find.Targeter.ClickTarget(new IntVec3(9, 0, 6)));
         Use(pawn, "释迦掷象", enemy, new IntVec3(9, 0, 5));
@@ -213,8 +218,7 @@ public class TechniqueTests
         Use(pawn, "末日战狼", enemy);
         Assert.NotNull(enemy.health.hediffSet.GetFirstHediffOfDef(TestHost.Hediff("WudaoDoomsdayWolf")));
         int pawns = TestHost.Map.mapPawns.AllPawnsSpawned.Count;
-        Find.TickManager.TogglePaused();
-        TestHost.Command(pawn, "气血分形").ProcessInput(Event.current);
+        Press(pawn, "气血分形");
         Use(pawn, "气血分形");
         Assert.Equal(0, qi.revivalCharges);
         var clone = TestHost.Map.mapPawns.AllPawnsSpawned.Last();
@@ -228,8 +232,7 @@ public class TechniqueTests
         TestHost.NewGame();
         var pawn = TestHost.Colonist("Li", 10, 5, 5);
         TestHost.Fighter(pawn, 4);
-        Find.TickManager.TogglePaused();
-        TestHost.Command(pawn, "元神出窍").ProcessInput(Event.current);
+        Press(pawn, "元神出窍");
         Use(pawn, "元神出窍");
         var spirit = TestHost.Map.mapPawns.AllPawnsSpawned.Single(p => p != pawn && p.health.hediffSet.HasHediff(TestHost.Hediff("WudaoYuanShen")));
         Assert.Equal(Faction.OfPlayer, spirit.Faction);

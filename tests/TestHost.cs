@@ -86,5 +86,17 @@ public static class TestHost
     }
 
     public static HediffDef Hediff(string defName) => DefDatabase<HediffDef>.GetNamed(defName);
+
+    /// <summary>Saves the game to a file in the temp folder and loads it back; returns the file's path.</summary>
+    public static string SaveAndLoad()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "wudao-test-save.xml");
+        Find.Game.Save(path);
+        Game.Load(path);
+        return path;
+    }
+
+    /// <summary>The spawned pawn with this short name, e.g. after a load made new pawn objects.</summary>
+    public static Pawn Named(string name) => Map.mapPawns.AllPawnsSpawned.Single(p => p.LabelShort == name);
     public static bool Logged(string part) => Log.Lines.Any(l => l.Contains(part));
 }
