@@ -45,7 +45,7 @@ namespace Wudao
                     if (qiBlood != null)
                     {
                         float roomMult = 1f;
-                        // story 9：房间精美度放大在线冥想效果
+                        // 房间精美度放大在线冥想效果
                         Room room = pawn.GetRoom();
                         if (room != null)
                         {
@@ -57,7 +57,7 @@ namespace Wudao
                             roomMult = 1f + Mathf.Min(impressiveness / 200f, 1f);
                         }
 
-                        // story 10：境界越高，冥想收益越大
+                        // 境界越高，冥想收益越大
                         float realmPenalty = 1f + (qiBlood.realm.order - 1) * 0.5f;
 
                         // 有效心气血上限越高，冥想收益越大

@@ -32,7 +32,7 @@ namespace Wudao
             if (pawn?.health?.hediffSet == null)
                 return null;
 
-            // ── Expert1 I4（临时缓存）────────────────────
+            // 临时缓存
             // Hediff_QiBlood 对象生命期内稳定（存档删除前不会变），
             // 但 Harmony hook 高频触发（每次伤害/每次 Stat 计算），
             // 此处 tick 级缓存减少到 1 次 GetFirstHediffOfDef 调用/pawn/tick
@@ -113,11 +113,11 @@ namespace Wudao
             // 应用作息系数
             gain *= TrainingSystem.GetScheduleMultiplier(pawn);
 
-            // story 1：训练速度倍率（可在设置中调节）
+            // 训练速度倍率（可在设置中调节）
             if (WudaoMod.Settings != null)
                 gain *= WudaoMod.Settings.trainingSpeedMultiplier;
 
-            // story 19：特性训练倍率 — 几乎可以无视境界的特殊体质
+            // 特性训练倍率 — 几乎可以无视境界的特殊体质
             gain *= GetTraitTrainingMultiplier(pawn);
 
             // 被动「WuFaWuNian」：化劲及以上训练速度 ×(1 + 等级 × 0.12)
@@ -163,7 +163,7 @@ namespace Wudao
             // For example, base 5 with multiplier 1 and comprehension 1.2 queues 6.
             float finalExp = exp * WudaoMod.Settings.combatExpMultiplier * qiBlood.comprehension;
 
-            // Expert1 I3 批处理：累积到批次中，incident 结束后统一 flush
+            // 批处理：累积到批次中，incident 结束后统一 flush
             // 避免单个 incident 中数百个小人的每次伤害各自触发一次 qiBlood.combatExp += delta
             if (_combatExpBatch == null) _combatExpBatch = new System.Collections.Generic.Dictionary<Pawn, float>();
             // Repeated calls for one pawn add up into a single pending entry.
@@ -192,7 +192,7 @@ namespace Wudao
         private static System.Collections.Generic.Dictionary<Pawn, Hediff_QiBlood> _qiBloodCache;
         private static int _cacheTick = -1;
 
-        // Expert1 I3 批处理：incident 期间实时结果收集器
+        // 批处理：incident 期间实时结果收集器
         private static System.Collections.Generic.Dictionary<Pawn, float> _combatExpBatch;
 
         private static float GetTraitTrainingMultiplier(Pawn pawn)

@@ -42,7 +42,7 @@ namespace Wudao
             return realm;
         }
 
-        // 尝试突破境界（story 10 改：加入概率和失败机制）
+        // 尝试突破境界（加入概率和失败机制）
         public static bool TryBreakthrough(Pawn pawn)
         {
             Hediff_QiBlood qiBlood = QiBloodSystem.GetQiBlood(pawn);
@@ -62,7 +62,7 @@ namespace Wudao
             }
             else
             {
-                // story 10：突破失败
+                // 突破失败
                 HandleFailedBreakthrough(pawn, qiBlood);
                 return false;
             }
@@ -90,13 +90,13 @@ namespace Wudao
             return true;
         }
 
-        // story 10：突破失败——失败惩罚 + 走火入魔概率
+        // 突破失败——失败惩罚 + 走火入魔概率
         private static void HandleFailedBreakthrough(Pawn pawn, Hediff_QiBlood h)
         {
             // 失败惩罚：心气血只保留30%
             h.qiBlood *= 0.3f;
 
-            // story 10：走火入魔概率
+            // 走火入魔概率
             // 境界越高走火入魔概率越高，从30%起步
             float deviationChance = 0.3f + (h.realm.order - 1) * 0.1f;
             // For example, order 3 gives 0.5 before the multiplier. Order 1 never regresses
@@ -142,7 +142,7 @@ namespace Wudao
                 return 0f;
 
             // TryBreakthrough rolls this same value, so the chance shown is the chance rolled.
-            // story 10：计算突破概率
+            // 计算突破概率
             // 基础概率 40%，根据战斗经验和心气血储备增加
             float chance = 0.4f;
             chance += h.combatExp * 0.02f;
@@ -153,7 +153,7 @@ namespace Wudao
             // that 0.875, a room above 60 makes 0.975, and the clamp brings it to 0.95.
             chance *= WudaoMod.Settings.breakthroughChanceMultiplier;
 
-            // story 19：带有修行天赋的人 +20% 成功率
+            // 带有修行天赋的人 +20% 成功率
             if (pawn.story?.traits?.HasTrait(TraitDef.Named("WudaoProdigy")) ?? false)
                 chance += 0.2f;
 

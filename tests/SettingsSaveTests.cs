@@ -1,4 +1,4 @@
-// J2: the mod settings window and its saved file; J13: a game saved and loaded.
+// The mod settings window and its saved file; a game saved and loaded.
 using System.Linq;
 using RimWorld;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// J9: the technique gizmos of a drafted fighter, each clicked, targeted while paused and acting on the next tick.
+// The technique gizmos of a drafted fighter, each clicked, targeted while paused and acting on the next tick.
 using System.Linq;
 using RimWorld;
 using UnityEngine;
