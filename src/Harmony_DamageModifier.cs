@@ -108,10 +108,10 @@ namespace Wudao
                 if (incomingDef?.defName == "WudaoPressureDamage") return true;
 
                 // 寂灭·末狼印记：受到伤害 ×2
-                Hediff doomDef = victim.health.hediffSet.GetFirstHediffOfDef(WudaoDoomsdayWolfDef);
+                Hediff doomMark = victim.health.hediffSet.GetFirstHediffOfDef(WudaoDoomsdayWolfDef);
                 // The doubled hit returns at once, before every defensive passive and armour
                 // piercing below.
-                if (doomDef is Hediff_DoomsdayWolf)
+                if (doomMark is Hediff_DoomsdayWolf)
                 {
                     float multiplied = dinfo.Amount * 2f;
                     dinfo.SetAmount(multiplied);
@@ -227,17 +227,17 @@ namespace Wudao
             if (map == null) return;
 
             int actualDist = distance;
-            IntVec3 pushDir = pusher.Position;
+            IntVec3 pusherPos = pusher.Position;
             IntVec3 targetPos = target.Position;
             // 击飞方向：从施加者指向受害者（受击方被弹开）
-            Vector3 direction = (targetPos - pushDir).ToVector3().normalized;
+            Vector3 direction = (targetPos - pusherPos).ToVector3().normalized;
             // The direction is rounded to one grid step, so a diagonal neighbour is pushed
             // diagonally. If that step comes out zero, as when both pawns share a cell, a random
             // adjacent direction is used.
             IntVec3 step = new IntVec3(Mathf.RoundToInt(direction.x), 0, Mathf.RoundToInt(direction.z));
             if (step == IntVec3.Zero) step = GenAdj.AdjacentCells.RandomElement();
 
-            bool hitSomething = false;
+            bool moved = false;
             IntVec3 stop = targetPos;
             // Walks outward one cell at a time up to the distance. It stops before the first cell
             // that is out of bounds, unwalkable, holds a pawn or holds a building, and the last
@@ -250,12 +250,12 @@ namespace Wudao
                 if (check.GetFirstThing<Pawn>(map) != null) break;
                 if (check.GetEdifice(map) != null) break;
                 stop = check;
-                hitSomething = true;
+                moved = true;
             }
 
             // The flag is set as soon as any cell was free, so a partial slide counts as a move
             // rather than a collision.
-            if (hitSomething)
+            if (moved)
             {
                 target.Position = stop;
             }
@@ -390,20 +390,20 @@ namespace Wudao
                         {
                             // The value goes straight to TryAttachFire as its fire size, with no
                             // separate roll: level 5 yields 0.10 + 0.20 = 0.30.
-                            float fireChance = 0.10f + gqLv * 0.04f;
-                            FireUtility.TryAttachFire(victim, fireChance, attacker);
+                            float fireSize = 0.10f + gqLv * 0.04f;
+                            FireUtility.TryAttachFire(victim, fireSize, attacker);
                         }
                     }
                 }
 
                 // 刀意反击
-                Hediff_QiBlood victimQB2 = QiBloodSystem.GetQiBlood(victim);
+                Hediff_QiBlood victimQB = QiBloodSystem.GetQiBlood(victim);
                 // The counter is the defender's own passive, so it uses the victim's data. It
                 // needs realm order 3 or higher, a 15% chance per level and a usable blade aura,
                 // whose charge it spends.
-                if (!_inBladeRetaliation && victimQB2?.realm != null && victimQB2.realm.order >= 3 && !victimQB2.disableBladeAttack)
+                if (!_inBladeRetaliation && victimQB?.realm != null && victimQB.realm.order >= 3 && !victimQB.disableBladeAttack)
                 {
-                    int baLv = (victimQB2.passiveLevels.TryGetValue("BladeAttack", out int bav) && bav > 0) ? bav : 0;
+                    int baLv = (victimQB.passiveLevels.TryGetValue("BladeAttack", out int bav) && bav > 0) ? bav : 0;
                     if (baLv > 0 && Rand.Chance(baLv * 0.15f))
                     {
                         Hediff_BladeAura bladeAura = victim.health.hediffSet.GetFirstHediffOfDef(Hediff_QiBlood._bladeAuraDef) as Hediff_BladeAura;
@@ -413,7 +413,7 @@ namespace Wudao
                             // Counter damage depends only on the defender's realm, 5 + 3 × order,
                             // so order 4 deals 17. It has 0.5 armour penetration and falls back to
                             // Cut when the blade def is missing.
-                            float bladeDmg = 5f + victimQB2.realm.order * 3;
+                            float bladeDmg = 5f + victimQB.realm.order * 3;
                             DamageDef bladeDef = WudaoBladeQiDef ?? DamageDefOf.Cut;
                             // The flag stops the postfix of this counter hit from countering back.
                             // It is cleared in finally even if the hit throws.
@@ -465,21 +465,21 @@ namespace Wudao
             if (_internalPartsCache == null) _internalPartsCache = new Dictionary<BodyDef, List<BodyPartRecord>>();
             // The list of inside parts that have a parent is built once per BodyDef from the body
             // itself, and each hit keeps only those the victim still has.
-            if (!_internalPartsCache.TryGetValue(body, out List<BodyPartRecord> physicalParts))
+            if (!_internalPartsCache.TryGetValue(body, out List<BodyPartRecord> internalParts))
             {
-                physicalParts = new List<BodyPartRecord>();
+                internalParts = new List<BodyPartRecord>();
                 foreach (BodyPartRecord p in body.AllParts)
                     if (p.depth == BodyPartDepth.Inside && p.parent != null)
-                        physicalParts.Add(p);
-                _internalPartsCache[body] = physicalParts;
+                        internalParts.Add(p);
+                _internalPartsCache[body] = internalParts;
             }
-            if (physicalParts.Count == 0) return;
+            if (internalParts.Count == 0) return;
 
             // 选取若干内脏部位
             int internalLimit = 1 + (level / 2);
             // Works on a copy of the victim's present organs so removing picked parts leaves the
             // cache intact. 1 + level / 2 distinct organs are hit, e.g. three at level 4.
-            List<BodyPartRecord> internalTargets = physicalParts.Intersect(victim.health.hediffSet.GetNotMissingParts()).ToList();
+            List<BodyPartRecord> internalTargets = internalParts.Intersect(victim.health.hediffSet.GetNotMissingParts()).ToList();
             for (int i = 0; i < internalLimit && internalTargets.Count > 0; i++)
             {
                 BodyPartRecord target = internalTargets.RandomElement();

@@ -214,7 +214,7 @@ namespace Wudao
     public static class Harmony_YuanShenNeedFreeze
     {
         private static HediffDef yuanShenDef;
-        private static System.Reflection.FieldInfo _pawnField3;
+        private static System.Reflection.FieldInfo _pawnField;
 
         public static void Postfix(Need __instance, ref bool __result)
         {
@@ -224,10 +224,10 @@ namespace Wudao
             if (yuanShenDef == null)
                 yuanShenDef = DefDatabase<HediffDef>.GetNamed("WudaoYuanShen", false);
             if (yuanShenDef == null) return;
-            if (_pawnField3 == null)
-                _pawnField3 = typeof(Need).GetField("pawn",
+            if (_pawnField == null)
+                _pawnField = typeof(Need).GetField("pawn",
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            Pawn pawn = (Pawn)_pawnField3?.GetValue(__instance);
+            Pawn pawn = (Pawn)_pawnField?.GetValue(__instance);
             if (pawn?.health?.hediffSet?.HasHediff(yuanShenDef) == true)
                 __result = true;
         }

@@ -180,13 +180,13 @@ namespace Wudao
             // Restore realm and revival charges
             if (!string.IsNullOrEmpty(pr.realmDefName))
             {
-                var qh2 = QiBloodSystem.GetQiBlood(pawnToRevive);
+                var qb = QiBloodSystem.GetQiBlood(pawnToRevive);
                 // Realm and charges are written back only when the revived pawn has qi blood but
                 // no realm; otherwise the values already on the pawn stand.
-                if (qh2 != null && qh2.realm == null)
+                if (qb != null && qb.realm == null)
                 {
-                    qh2.realm = DefDatabase<WudaoRealmDef>.GetNamed(pr.realmDefName);
-                    qh2.revivalCharges = pr.revivalCharges;
+                    qb.realm = DefDatabase<WudaoRealmDef>.GetNamed(pr.realmDefName);
+                    qb.revivalCharges = pr.revivalCharges;
                 }
             }
 

@@ -60,11 +60,11 @@ namespace Wudao
                         damage *= 2f;
 
                     // Get body parts
-                    var missingParts = pawn.health.hediffSet.GetNotMissingParts().ToList();
+                    var parts = pawn.health.hediffSet.GetNotMissingParts().ToList();
 
                     // Apply damage to each internal body part
                     Harmony_DamageModifier.disableReflection = true;
-                    foreach (var part in missingParts)
+                    foreach (var part in parts)
                     {
                         // Each internal part takes its own full hit, so total damage per pulse
                         // grows with the number of internal parts the target still has.

@@ -325,9 +325,9 @@ namespace Wudao
             // The value is captured once, so both buttons compare against the state at the start
             // of the row. A click only writes when it would change the value.
             bool isMed = h.preferMeditation;
-            Rect tBoth = new Rect(r.x + 100f, r.y + 4f, 60f, 26f);
-            DrawPixelButton(tBoth, "练武", !isMed ? C_GOLD : C_GREY, !isMed);
-            if (Widgets.ButtonInvisible(tBoth) & isMed) h.preferMeditation = false;
+            Rect tTrain = new Rect(r.x + 100f, r.y + 4f, 60f, 26f);
+            DrawPixelButton(tTrain, "练武", !isMed ? C_GOLD : C_GREY, !isMed);
+            if (Widgets.ButtonInvisible(tTrain) & isMed) h.preferMeditation = false;
 
             Rect tMed = new Rect(r.x + 164f, r.y + 4f, 60f, 26f);
             DrawPixelButton(tMed, "冥想", isMed ? C_GOLD : C_GREY, isMed);
@@ -692,7 +692,7 @@ namespace Wudao
         {
             // A key with no entry counts as level 0 (not enabled).
             int lv; int cur = h.passiveLevels.TryGetValue(key, out lv) ? lv : 0;
-            bool ench = cur > 0;
+            bool enabled = cur > 0;
             string label, found;
             label = P_LABEL.TryGetValue(key, out found) ? found : key;
 
@@ -705,11 +705,11 @@ namespace Wudao
 
             // Checkbox
             Rect chk = new Rect(row.x + 10f, row.y + 8f, 18f, 18f);
-            Widgets.Checkbox(chk.position, ref ench, 24f);
+            Widgets.Checkbox(chk.position, ref enabled, 24f);
             // Ticking the box sets the level to 1 at no cost. Unticking removes the entry whatever
             // its level, and combatExp is left unchanged.
-            if (ench && cur == 0) h.passiveLevels[key] = 1;
-            if (!ench && cur > 0) h.passiveLevels.Remove(key);
+            if (enabled && cur == 0) h.passiveLevels[key] = 1;
+            if (!enabled && cur > 0) h.passiveLevels.Remove(key);
 
             // Level is read again after the checkbox so the rest of the row shows the toggle in
             // the same frame.
@@ -768,7 +768,7 @@ namespace Wudao
             // techVisibilityOverrides every frame, even when it has not changed.
             bool vis = h.IsTechniqueVisible(techName);
             int lv; int cur = h.techLevels.TryGetValue(techName, out lv) ? lv : 0;
-            string name, dummy; name = WudaoMod.TechniqueNames.TryGetValue(techName, out dummy) ? dummy : techName;
+            string name, displayName; name = WudaoMod.TechniqueNames.TryGetValue(techName, out displayName) ? displayName : techName;
 
             Rect row = new Rect(14f, y, 560f, 52f);
             if (cur > 0)

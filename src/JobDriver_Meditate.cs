@@ -58,13 +58,13 @@ namespace Wudao
                         }
 
                         // 境界越高，冥想收益越大
-                        float realmPenalty = 1f + (qiBlood.realm.order - 1) * 0.5f;
+                        float realmBonus = 1f + (qiBlood.realm.order - 1) * 0.5f;
 
                         // 有效心气血上限越高，冥想收益越大
                         float capBonus = 1f + (qiBlood.EffectiveQiBloodCap - 100f) / 100f * 0.1f;
 
                         QiBloodSystem.ApplyCombatExp(pawn,
-                            5f * roomMult * realmPenalty * capBonus);
+                            5f * roomMult * realmBonus * capBonus);
                     }
                 }
 

@@ -48,8 +48,8 @@ namespace Wudao
 
                     // 高境界人物：剩余经验同时提升其他技能
                     // 避免单技能过度集中，模拟「悟道后触类旁通」
-                    Hediff_QiBlood qb2 = QiBloodSystem.GetQiBlood(pawn);
-                    if (qb2?.realm != null && qb2.realm.order >= 3)
+                    Hediff_QiBlood qb = QiBloodSystem.GetQiBlood(pawn);
+                    if (qb?.realm != null && qb.realm.order >= 3)
                     {
                         var otherSkills = pawn.skills.skills.FindAll(
                             s => s.def != SkillDefOf.Melee && !s.PermanentlyDisabled);

@@ -121,13 +121,13 @@ namespace Wudao
             gain *= GetTraitTrainingMultiplier(pawn);
 
             // 被动「WuFaWuNian」：化劲及以上训练速度 ×(1 + 等级 × 0.12)
-            int bonePassLvl;
-            int bonePassive = qiBlood.passiveLevels.TryGetValue("WuFaWuNian", out bonePassLvl) ? bonePassLvl : 0;
+            int storedLevel;
+            int wuFaWuNianLevel = qiBlood.passiveLevels.TryGetValue("WuFaWuNian", out storedLevel) ? storedLevel : 0;
             // This reads realm without a null check, so the hediff needs a realm here. Passive
             // level 2 at order 4 multiplies gain by 1.24.
-            if (bonePassive > 0 && qiBlood.realm.order >= 4)
+            if (wuFaWuNianLevel > 0 && qiBlood.realm.order >= 4)
             {
-                gain *= 1f + bonePassive * 0.12f;
+                gain *= 1f + wuFaWuNianLevel * 0.12f;
             }
 
             // 应用根骨资质
@@ -140,8 +140,8 @@ namespace Wudao
             // 1/(1+0.5×4) = 1/3, so gain drops to a third.
             if (qiBlood.qiBlood > cap && cap > 0f)
             {
-                float ratio = qiBlood.qiBlood - cap;
-                float damp = 1f / (1f + ratio / cap * 4f);
+                float excess = qiBlood.qiBlood - cap;
+                float damp = 1f / (1f + excess / cap * 4f);
                 gain *= damp;
             }
 

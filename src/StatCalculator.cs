@@ -88,9 +88,9 @@ namespace Wudao
             });
             // This looks up the stat named SocialImpact; NegotiationAbility gets its own offset
             // further down.
-            var StatDef_NegotiationAbility = DefDatabase<StatDef>.GetNamed("SocialImpact", false);
-            if (StatDef_NegotiationAbility != null)
-                list.Add(Stat(StatDef_NegotiationAbility, (0f + 0.5f * p) * refinedMult));
+            var StatDef_SocialImpact = DefDatabase<StatDef>.GetNamed("SocialImpact", false);
+            if (StatDef_SocialImpact != null)
+                list.Add(Stat(StatDef_SocialImpact, (0f + 0.5f * p) * refinedMult));
             // The comfortable temperature range widens from 2 degrees each way at p 0 to 100
             // degrees each way at p 1.
             list.AddRange(new[] { Stat(StatDefOf.RestFallRateFactor,          (-0.01f - 0.79f * p) * refinedMult),

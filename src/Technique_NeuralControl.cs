@@ -49,9 +49,9 @@ namespace Wudao
                     if (p.RaceProps?.Animal == true) return false; // 动物不可操控
                     var enemyQi = QiBloodSystem.GetQiBlood(p);
                     // A missing NeuralControl entry counts as level 0.
-                    int myNcLvL = qiBlood.techLevels.TryGetValue("NeuralControl", out int ncLvl) ? ncLvl : 0;
+                    int techLvl = qiBlood.techLevels.TryGetValue("NeuralControl", out int lv) ? lv : 0;
                     // 目标境界不低于自身且技法等级不超过目标境界 → 不可控
-                    if (enemyQi?.realm != null && realm != null && enemyQi.realm.order >= realm.order && myNcLvL <= enemyQi.realm.order) return false;
+                    if (enemyQi?.realm != null && realm != null && enemyQi.realm.order >= realm.order && techLvl <= enemyQi.realm.order) return false;
                     return pawn.Position.DistanceTo(p.Position) <= GetRange();
                 }
             };
@@ -70,16 +70,16 @@ namespace Wudao
                     if (existing != null)
                     {
                         // 续时: 基础3600 tick + 每重1800 tick
-                        int myNcLvR = qiBlood.techLevels.TryGetValue("NeuralControl", out int ncLvlR) ? ncLvlR : 0;
+                        int techLvl = qiBlood.techLevels.TryGetValue("NeuralControl", out int lv) ? lv : 0;
                         // Example: level 2 gives 3600 + 2 × 1800 = 7200 ticks.
-                        int dur = 3600 + myNcLvR * 1800;
+                        int dur = 3600 + techLvl * 1800;
                         existing.ticksRemaining = dur;
                         existing.controller = pawn;
                     }
                     else
                     {
-                        int myNcLvL = qiBlood.techLevels.TryGetValue("NeuralControl", out int ncLvlL) ? ncLvlL : 0;
-                        int dur = 3600 + myNcLvL * 1800;
+                        int techLvl = qiBlood.techLevels.TryGetValue("NeuralControl", out int lv) ? lv : 0;
+                        int dur = 3600 + techLvl * 1800;
                         Hediff_NeuralControl hediff = (Hediff_NeuralControl)HediffMaker.MakeHediff(ncDef, ep);
                         // The controller and timer are set before AddHediff, so the hediff holds
                         // them from the moment it is added. The cast throws if the def's hediff
