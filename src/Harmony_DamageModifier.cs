@@ -113,8 +113,7 @@ namespace Wudao
                 // piercing below.
                 if (doomMark is Hediff_DoomsdayWolf)
                 {
-                    float multiplied = dinfo.Amount * 2f;
-                    dinfo.SetAmount(multiplied);
+                    dinfo.SetAmount(dinfo.Amount * 2f);
                     return true;
                 }
 
@@ -226,7 +225,6 @@ namespace Wudao
             Map map = target.Map;
             if (map == null) return;
 
-            int actualDist = distance;
             IntVec3 pusherPos = pusher.Position;
             IntVec3 targetPos = target.Position;
             // 击飞方向：从施加者指向受害者（受击方被弹开）
@@ -242,7 +240,7 @@ namespace Wudao
             // Walks outward one cell at a time up to the distance. It stops before the first cell
             // that is out of bounds, unwalkable, holds a pawn or holds a building, and the last
             // free cell becomes the landing spot.
-            for (int d = 1; d <= actualDist; d++)
+            for (int d = 1; d <= distance; d++)
             {
                 IntVec3 check = targetPos + step * d;
                 if (!check.InBounds(map)) break;
@@ -262,7 +260,7 @@ namespace Wudao
             else
             {
                 // 碰撞：受击方双方受伤
-                float collisionDamage = actualDist * 5f;
+                float collisionDamage = distance * 5f;
                 // This branch runs only when even the first cell was blocked. The target and the
                 // first thing in that cell each take 5 blunt damage per cell of distance, e.g. 10
                 // for distance 2. These hits name the pusher as instigator, so they pass through

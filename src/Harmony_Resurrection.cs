@@ -42,15 +42,13 @@ namespace Wudao
 
             // Example: 3 charges become 2, and 2 is what the queue stores and the revival message
             // shows.
-            int savedCharges = h.revivalCharges;
             h.revivalCharges--;
-            string savedRealmDefName = h.realm.defName;
 
             // 在pawn死亡前通知关门弟子死亡
             ApprenticeshipRelation.OnStudentDied(__instance);
 
             // 加入复活队列
-            GameComponent_Resurrection.QueueForResurrection(__instance, savedCharges - 1, savedRealmDefName);
+            GameComponent_Resurrection.QueueForResurrection(__instance, h.revivalCharges, h.realm.defName);
 
             return true; // 继续执行Kill()，Game Component会在3秒后复活
         }
@@ -171,11 +169,9 @@ namespace Wudao
             // The map is read from the corpse before revival replaces the corpse with the standing
             // pawn.
             var map = corpse.Map;
-            var position = corpse.Position;
 
             // Standup the pawn
-            var resurrectParams = new ResurrectionParams();
-            if (!ResurrectionUtility.TryResurrect(pawnToRevive, resurrectParams)) return;
+            if (!ResurrectionUtility.TryResurrect(pawnToRevive, new ResurrectionParams())) return;
 
             // Restore realm and revival charges
             if (!string.IsNullOrEmpty(pr.realmDefName))

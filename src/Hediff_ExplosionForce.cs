@@ -83,7 +83,7 @@ namespace Wudao
             IntVec3 center = pawn.Position;
 
             // Damage source: original caster so kills are attributed
-            Thing damageSource = (sourcePawn != null && !sourcePawn.Destroyed) ? sourcePawn as Thing : pawn;
+            Thing damageSource = (sourcePawn != null && !sourcePawn.Destroyed) ? sourcePawn : pawn;
 
             // Central damage to the "bomb" pawn first (in try-catch to handle invalid limbs)
             try {
@@ -106,7 +106,6 @@ namespace Wudao
             {
                 if (_explosionForceDef == null)
                     _explosionForceDef = DefDatabase<HediffDef>.GetNamed("WudaoExplosionForce");
-                var esHediffDef = _explosionForceDef;
                 foreach (var otherPawn in map.mapPawns.AllPawnsSpawned.ToList())
                 {
                     // The carrier and the credited source are skipped, so a caster never seeds a
@@ -123,7 +122,7 @@ namespace Wudao
                     // qi blood or no realm are always hit.
                     if (otherQiBlood?.realm != null && otherQiBlood.realm.order >= sourceRealm.order) continue;
 
-                    var existing = otherPawn.health.hediffSet.GetFirstHediffOfDef(esHediffDef) as Hediff_ExplosionForce;
+                    var existing = otherPawn.health.hediffSet.GetFirstHediffOfDef(_explosionForceDef) as Hediff_ExplosionForce;
                     if (existing != null)
                     {
                         // An existing bomb is re-armed and stacked but keeps its own source and
@@ -133,7 +132,7 @@ namespace Wudao
                     }
                     else
                     {
-                        var es = (Hediff_ExplosionForce)HediffMaker.MakeHediff(esHediffDef, otherPawn);
+                        var es = (Hediff_ExplosionForce)HediffMaker.MakeHediff(_explosionForceDef, otherPawn);
                         es.sourceRealm = sourceRealm;
                         es.sourcePawn = sourcePawn;
                         otherPawn.health.AddHediff(es);
@@ -145,7 +144,7 @@ namespace Wudao
         /// <summary>
         /// Whole seconds plus one: 180 ticks reads 4s, 59 reads 1s.
         /// </summary>
-        public override string LabelInBrackets => string.Format("{0}s x{1}", (ticksRemaining / 60) + 1, stacks);
+        public override string LabelInBrackets => string.Format("{0}s x{1}", ticksRemaining / GenTicks.TicksPerRealSecond + 1, stacks);
 
         public override void ExposeData()
         {

@@ -320,9 +320,8 @@ namespace Wudao
 
         private void ApplyGangQiBurnAura()
         {
-            int level;
             // A missing or non-positive "GangQi" level gives 0, and then the aura does nothing.
-            level = passiveLevels.TryGetValue("GangQi", out int temp) && temp > 0 ? temp : 0;
+            int level = passiveLevels.TryGetValue("GangQi", out int temp) && temp > 0 ? temp : 0;
             if (level <= 0 || realm.order < 5) return;
             if (pawn.Map == null || pawn.Faction == null) return;
 

@@ -691,10 +691,9 @@ namespace Wudao
         private float RowPassive(Hediff_QiBlood h, string key, float y)
         {
             // A key with no entry counts as level 0 (not enabled).
-            int lv; int cur = h.passiveLevels.TryGetValue(key, out lv) ? lv : 0;
+            int cur = h.passiveLevels.TryGetValue(key, out int lv) ? lv : 0;
             bool enabled = cur > 0;
-            string label, found;
-            label = P_LABEL.TryGetValue(key, out found) ? found : key;
+            string label = P_LABEL.TryGetValue(key, out string found) ? found : key;
 
             Rect row = new Rect(14f, y, 560f, 52f);
             if (cur > 0)
@@ -713,7 +712,7 @@ namespace Wudao
 
             // Level is read again after the checkbox so the rest of the row shows the toggle in
             // the same frame.
-            int cur2; cur = h.passiveLevels.TryGetValue(key, out cur2) ? cur2 : 0;
+            cur = h.passiveLevels.TryGetValue(key, out int cur2) ? cur2 : 0;
 
             Text.Font = GameFont.Small;
             GUI.color = cur > 0 ? C_GOLD : C_GREY;
@@ -767,8 +766,8 @@ namespace Wudao
             // Visibility comes from the hediff. The checkbox result is written back into
             // techVisibilityOverrides every frame, even when it has not changed.
             bool vis = h.IsTechniqueVisible(techName);
-            int lv; int cur = h.techLevels.TryGetValue(techName, out lv) ? lv : 0;
-            string name, displayName; name = WudaoMod.TechniqueNames.TryGetValue(techName, out displayName) ? displayName : techName;
+            int cur = h.techLevels.TryGetValue(techName, out int lv) ? lv : 0;
+            string name = WudaoMod.TechniqueNames.TryGetValue(techName, out string displayName) ? displayName : techName;
 
             Rect row = new Rect(14f, y, 560f, 52f);
             if (cur > 0)
@@ -784,8 +783,7 @@ namespace Wudao
             // Showing a technique with no level entry gives it level 1 at no cost. Hiding it
             // removes the entry only when that level is 0 or below.
             if (vis && !h.techLevels.ContainsKey(techName)) h.techLevels[techName] = 1;
-            int cur2;
-            if (!vis && h.techLevels.TryGetValue(techName, out cur2))
+            if (!vis && h.techLevels.TryGetValue(techName, out int cur2))
                 if (cur2 <= 0) h.techLevels.Remove(techName);
 
             // Compute scaled effects

@@ -74,8 +74,7 @@ namespace Wudao
         public static float GetImmovableFloor(Hediff_QiBlood h)
         {
             if (h?.realm == null || h.realm.order < 4) return 0f;
-            int lvl;
-            int passiveLvl = h.passiveLevels.TryGetValue("Immovable", out lvl) ? lvl : 0;
+            int passiveLvl = h.passiveLevels.TryGetValue("Immovable", out int lvl) ? lvl : 0;
             if (passiveLvl <= 0) return 0f;
             // For example, Immovable level 3 gives 2.3. Below order 4, or with no level, the floor
             // is 0.

@@ -64,11 +64,10 @@ namespace Wudao
                 return false;
 
             // 赋予心气血
-            HediffDef def = DefDatabase<HediffDef>.GetNamed("WudaoQiBlood");
             // The new hediff starts in the MingJin realm with zero qiBlood. Bone talent and
             // comprehension are each rolled in 0.8..1.5; they later scale training gain and combat
             // experience.
-            Hediff_QiBlood qiBlood = (Hediff_QiBlood)HediffMaker.MakeHediff(def, pawn);
+            Hediff_QiBlood qiBlood = (Hediff_QiBlood)HediffMaker.MakeHediff(QiBloodDef, pawn);
             
             // 设置初始状态
             qiBlood.realm = DefDatabase<WudaoRealmDef>.GetNamed("MingJin");
@@ -121,8 +120,7 @@ namespace Wudao
             gain *= GetTraitTrainingMultiplier(pawn);
 
             // 被动「WuFaWuNian」：化劲及以上训练速度 ×(1 + 等级 × 0.12)
-            int storedLevel;
-            int wuFaWuNianLevel = qiBlood.passiveLevels.TryGetValue("WuFaWuNian", out storedLevel) ? storedLevel : 0;
+            int wuFaWuNianLevel = qiBlood.passiveLevels.TryGetValue("WuFaWuNian", out int storedLevel) ? storedLevel : 0;
             // This reads realm without a null check, so the hediff needs a realm here. Passive
             // level 2 at order 4 multiplies gain by 1.24.
             if (wuFaWuNianLevel > 0 && qiBlood.realm.order >= 4)

@@ -90,7 +90,6 @@ namespace Wudao
                 }
             };
 
-            float attackRange = GetRange();
             Find.Targeter.BeginTargeting(targetingParams, (LocalTargetInfo target) =>
             {
                 GameComponent_DelayedActions.ExecuteWhenUnpaused(() =>

@@ -126,11 +126,9 @@ namespace Wudao
                     if (!target.IsValid || !CanExecute()) return;
                     Thing primary = target.Thing;
                     if (primary == null) return;
-                    bool anyHit = false;
 
                     // 第一击 (目标必命中)
                     DoAttack(primary);
-                    anyHit = true;
 
                     // 连击: 每次消耗 1 刀气, 找最近的敌人继续斩
                     while (true)
@@ -152,11 +150,10 @@ namespace Wudao
                         }
                         if (next == null) break; // 无更多目标 → 连击结束
                         DoAttack(next);
-                        anyHit = true;
                     }
 
                     // The cooldown is applied once for the whole chain, not once per hit.
-                    if (anyHit) SetCooldown(GetCooldownTicks());
+                    SetCooldown(GetCooldownTicks());
                 });
             }, DrawRangeCircle, null, pawn);
         }

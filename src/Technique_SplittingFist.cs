@@ -3,7 +3,6 @@
  * within range, and the chosen target is hit only after the game is unpaused. Damage grows with
  * melee level and several multipliers, and the cooldown starts only when a hit lands.
  */
-using System;
 using HarmonyLib;
 using RimWorld;
 using Verse;
@@ -74,8 +73,8 @@ namespace Wudao
             };
 
             Find.Targeter.BeginTargeting(targetingParams,
-                new Action<LocalTargetInfo>(OnTargetSelected),
-                new Action<LocalTargetInfo>(DrawRangeCircle), null, pawn, null, null, true, null, null);
+                OnTargetSelected,
+                DrawRangeCircle, null, pawn, null, null, true, null, null);
         }
 
         private void OnTargetSelected(LocalTargetInfo t)
