@@ -124,8 +124,8 @@ namespace Wudao
             var StatDef_MeditationFocusGain = DefDatabase<StatDef>.GetNamed("MeditationFocusGain", false);
             if (p >= 0.5f && StatDef_MeditationFocusGain != null)
             {
-                float hlinp2 = (p - 0.5f) * 2f;
-                list.Add(Stat(StatDef_MeditationFocusGain, (0f + 0.55f * hlinp2) * refinedMult));
+                float hlinp = (p - 0.5f) * 2f;
+                list.Add(Stat(StatDef_MeditationFocusGain, (0f + 0.55f * hlinp) * refinedMult));
             }
             var StatDef_ToxicResistance = DefDatabase<StatDef>.GetNamed("ToxicResistance", false);
             if (p >= 0.67f && StatDef_ToxicResistance != null)
